@@ -212,6 +212,7 @@ namespace BelneLia.AURegimePricing
 			{
 				//Modify the tariff manager class with the data from the regimes tree
 				DataManager oDataManager = DataManager.GetDataManager();
+				oDataManager.SetTariffData(m_TariffData, oRegimeAdpt, oRegimePriceAdpt, oTierPrice, oPeakReset);
 				oDataManager.SaveTariffDataRegimesTable();
 				oDataManager.SaveTariffDataTierPriceRegimeTable();
 		    oDataManager.SaveTariffDataTierPricesTable();
@@ -770,7 +771,7 @@ namespace BelneLia.AURegimePricing
             case 1:
               DateTime mnthlyResetStart2 = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1, oPeakRow.ResetDate.Hour,
                 oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
-              while (DateTime.Compare(DateTime.Now, mnthlyResetStart2) <= 0)
+              while (DateTime.Compare(DateTime.Now, mnthlyResetStart2) > 0)
                 mnthlyResetStart2 = getNextMonthlyRegimeStart(oPeakRow, mnthlyResetStart2, true);
               return mnthlyResetStart2;
           }
@@ -798,7 +799,7 @@ namespace BelneLia.AURegimePricing
             case 1:
               DateTime yrlyRegimeStart2 = new DateTime(DateTime.Now.Year, oPeakRow.ResetDate.Month, 1, oPeakRow.ResetDate.Hour,
                 oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
-              while (DateTime.Compare(DateTime.Now, yrlyRegimeStart2) <= 0)
+              while (DateTime.Compare(DateTime.Now, yrlyRegimeStart2) > 0)
                 yrlyRegimeStart2 = getNextYearlyRegimeStart(oPeakRow, yrlyRegimeStart2, true);
               return yrlyRegimeStart2;
           }
@@ -828,9 +829,7 @@ namespace BelneLia.AURegimePricing
 	    // A missing TariffData value gives a null data source inside the returned string.
 	    string sDataSource = (string) oRegistryKey.GetValue("TariffData");
 
-	    string sProvider = "{Microsoft Access Driver (*.mdb)};";
-
-	    return "Provider=" + sProvider + "Data Source=" + sDataSource;
+	    return "Data Source=" + sDataSource;
 	  }
 
 	  /// <summary>
@@ -884,8 +883,8 @@ namespace BelneLia.AURegimePricing
       oRegimeAdpt.InsertCommand = new SqlCommand( "INSERT INTO tblRegimes (RegimeID, Description, StartDateTime, EndDateTime, RecurrencePattern, NumericDay, YearlyDay, YearlyOccurs, RangeStart, RangeEnd, ParentRegime) VALUES(?,?,?,?,?,?,?,?,?,?,?)", m_dbCon);
       oRegimeAdpt.InsertCommand.Parameters.Add("@RegimeID", SqlDbType.VarChar) .SourceColumn = "RegimeID";
       oRegimeAdpt.InsertCommand.Parameters.Add("@Description", SqlDbType.VarChar).SourceColumn = "Description";
-      oRegimeAdpt.InsertCommand.Parameters.Add("@StartDateTime", SqlDbType.Date).SourceColumn = "StartDateTime";
-      oRegimeAdpt.InsertCommand.Parameters.Add("@EndDateTime", SqlDbType.Date).SourceColumn = "EndDateTime";
+      oRegimeAdpt.InsertCommand.Parameters.Add("@StartDateTime", SqlDbType.DateTime).SourceColumn = "StartDateTime";
+      oRegimeAdpt.InsertCommand.Parameters.Add("@EndDateTime", SqlDbType.DateTime).SourceColumn = "EndDateTime";
       oRegimeAdpt.InsertCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int ).SourceColumn ="RecurrencePattern";
       oRegimeAdpt.InsertCommand.Parameters.Add("@NumericDay", SqlDbType.BigInt ).SourceColumn ="NumericDay";
       oRegimeAdpt.InsertCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar ).SourceColumn ="YearlyDay";
@@ -897,8 +896,8 @@ namespace BelneLia.AURegimePricing
       oRegimeAdpt.UpdateCommand = new SqlCommand( "UPDATE tblRegimes SET RegimeID = ?, Description = ?, StartDateTime = ?, EndDateTime = ?, RecurrencePattern = ?, NumericDay = ?, YearlyDay = ?, YearlyOccurs = ?, RangeStart = ?, RangeEnd = ?, ParentRegime = ? WHERE ID = ?", m_dbCon);
       oRegimeAdpt.UpdateCommand.Parameters.Add("@RegimeID", SqlDbType.VarChar) .SourceColumn = "RegimeID";
       oRegimeAdpt.UpdateCommand.Parameters.Add("@Description", SqlDbType.VarChar).SourceColumn = "Description";
-      oRegimeAdpt.UpdateCommand.Parameters.Add("@StartDateTime", SqlDbType.Date).SourceColumn = "StartDateTime";
-      oRegimeAdpt.UpdateCommand.Parameters.Add("@EndDateTime", SqlDbType.Date).SourceColumn = "EndDateTime";
+      oRegimeAdpt.UpdateCommand.Parameters.Add("@StartDateTime", SqlDbType.DateTime).SourceColumn = "StartDateTime";
+      oRegimeAdpt.UpdateCommand.Parameters.Add("@EndDateTime", SqlDbType.DateTime).SourceColumn = "EndDateTime";
       oRegimeAdpt.UpdateCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int ).SourceColumn ="RecurrencePattern";
       oRegimeAdpt.UpdateCommand.Parameters.Add("@NumericDay", SqlDbType.BigInt ).SourceColumn ="NumericDay";
       oRegimeAdpt.UpdateCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar ).SourceColumn ="YearlyDay";
@@ -954,7 +953,7 @@ namespace BelneLia.AURegimePricing
 
       oPeakReset.InsertCommand = new SqlCommand( "INSERT INTO tblPeakReset (ContractID, ResetDate, RecurrencePattern, NumericDay, YearlyDay, YearlyOccurs) VALUES(?,?,?,?,?,?)", m_dbCon);
       oPeakReset.InsertCommand.Parameters.Add("@ContractID", SqlDbType.VarChar) .SourceColumn = "ContractID";
-      oPeakReset.InsertCommand.Parameters.Add("@ResetDate", SqlDbType.Date) .SourceColumn = "ResetDate";
+      oPeakReset.InsertCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime) .SourceColumn = "ResetDate";
       oPeakReset.InsertCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int) .SourceColumn = "RecurrencePattern";
       oPeakReset.InsertCommand.Parameters.Add("@NumericDay", SqlDbType.Int) .SourceColumn = "NumericDay";
       oPeakReset.InsertCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
@@ -962,7 +961,7 @@ namespace BelneLia.AURegimePricing
 
       oPeakReset.UpdateCommand = new SqlCommand("UPDATE tblPeakReset SET ContractID=?, ResetDate=?, RecurrencePattern=?, NumericDay=?, YearlyDay=?, YearlyOccurs=? WHERE ContractID=?", m_dbCon);
       oPeakReset.UpdateCommand.Parameters.Add("@ContractID", SqlDbType.VarChar).SourceColumn = "ContractID";
-      oPeakReset.UpdateCommand.Parameters.Add("@ResetDate", SqlDbType.Date).SourceColumn = "ResetDate";
+      oPeakReset.UpdateCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime).SourceColumn = "ResetDate";
       oPeakReset.UpdateCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int).SourceColumn = "RecurrencePattern";
       oPeakReset.UpdateCommand.Parameters.Add("@NumericDay", SqlDbType.Int).SourceColumn = "NumericDay";
       oPeakReset.UpdateCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
@@ -1362,9 +1361,6 @@ namespace BelneLia.AURegimePricing
 							break;
 
 						case "weekday":
-							// Starts one day before the 1st so that the counting loop can test the
-							// 1st itself.
-							firstOfThisMonth = firstOfThisMonth.AddDays(-1);
 							switch(oRegimeRow.YearlyOccurs)
 							{
 								case "first":
@@ -1423,12 +1419,11 @@ namespace BelneLia.AURegimePricing
 									}
 									return lastOfThisMonth;
 							}
-							// The date returned is where the counting loop stopped, which is one
-							// day after the last day it counted.
-							return firstOfThisMonth;
+							// The counting loop stops one day after the day it counted last, so the
+							// day before is returned.
+							return firstOfThisMonth.AddDays(-1);
 
 						case "weekend day":
-							firstOfThisMonth = firstOfThisMonth.AddDays(-1);
 							switch(oRegimeRow.YearlyOccurs)
 							{
 								case "first":
@@ -1487,7 +1482,7 @@ namespace BelneLia.AURegimePricing
 									}
 									return lastOfThisMonth;
 							}
-							return firstOfThisMonth;
+							return firstOfThisMonth.AddDays(-1);
 					}
 					break;
 			}
@@ -1587,7 +1582,6 @@ namespace BelneLia.AURegimePricing
               break;
 
             case "weekday":
-              firstOfThisMonth = firstOfThisMonth.AddDays(-1);
               switch (oPeakRow.YearlyOccurs)
               {
                 case "first":
@@ -1646,10 +1640,9 @@ namespace BelneLia.AURegimePricing
                   }
                   return lastOfThisMonth;
               }
-              return firstOfThisMonth;
+              return firstOfThisMonth.AddDays(-1);
 
             case "weekend day":
-              firstOfThisMonth = firstOfThisMonth.AddDays(-1);
               switch (oPeakRow.YearlyOccurs)
               {
                 case "first":
@@ -1708,7 +1701,7 @@ namespace BelneLia.AURegimePricing
                   }
                   return lastOfThisMonth;
               }
-              return firstOfThisMonth;
+              return firstOfThisMonth.AddDays(-1);
           }
           break;
       }
@@ -1803,7 +1796,6 @@ namespace BelneLia.AURegimePricing
               break;
 
             case "weekday":
-              firstOfThisMonth = firstOfThisMonth.AddDays(-1);
               switch (oPeakRow.YearlyOccurs)
               {
                 case "first":
@@ -1862,10 +1854,9 @@ namespace BelneLia.AURegimePricing
                   }
                   return lastOfThisMonth;
               }
-              return firstOfThisMonth;
+              return firstOfThisMonth.AddDays(-1);
 
             case "weekend day":
-              firstOfThisMonth = firstOfThisMonth.AddDays(-1);
               switch (oPeakRow.YearlyOccurs)
               {
                 case "first":
@@ -1924,7 +1915,7 @@ namespace BelneLia.AURegimePricing
                   }
                   return lastOfThisMonth;
               }
-              return firstOfThisMonth;
+              return firstOfThisMonth.AddDays(-1);
           }
           break;
       }
@@ -2511,9 +2502,8 @@ namespace BelneLia.AURegimePricing
         throw new Exception("Missing registry key - unable to connect to " + DataValue + ".");
       }
 
-      // The provider value is concatenated directly before "Data Source=", so it needs its own
-      // trailing separator.
-      return "Provider=" + sProvider + "Data Source=" + sDataSource;
+      // SqlClient names no provider, so the provider value is only required to be set.
+      return "Data Source=" + sDataSource;
     } 
   }
 }

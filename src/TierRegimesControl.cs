@@ -495,7 +495,7 @@ namespace BelneLia.AURegimePricing
 				throw new Exception("Missing registry key - unable to connect to " + DataValue + ".");
 			}
 
-			return "Provider=" + ProviderInfo + "Data Source=" + DataPath;
+			return "Data Source=" + DataPath;
 		}
 
 		/// <summary>
