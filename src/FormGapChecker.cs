@@ -159,7 +159,7 @@ namespace BelneLia.AURegimePricing
 			this.MinimizeBox = false;
 			this.Name = "FormGapChecker";
 			this.ShowInTaskbar = false;
-			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "Test regimes";
 			this.Load += new System.EventHandler(this.FormGapChecker_Load);
 			this.ResumeLayout(false);

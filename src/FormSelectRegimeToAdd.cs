@@ -108,7 +108,7 @@ namespace BelneLia.AURegimePricing
 			this.MinimizeBox = false;
 			this.Name = "FormSelectRegimeToAdd";
 			this.ShowInTaskbar = false;
-			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "Associate";
 			this.ResumeLayout(false);
 

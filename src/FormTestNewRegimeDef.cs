@@ -70,7 +70,7 @@ namespace BelneLia.AURegimePricing
 			this.MinimizeBox = false;
 			this.Name = "FormTestNewRegimeDef";
 			this.ShowInTaskbar = false;
-			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "Regime Definition";
 			this.Load += new System.EventHandler(this.FormTestNewRegimeDef_Load);
 			this.ResumeLayout(false);

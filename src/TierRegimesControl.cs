@@ -419,6 +419,9 @@ namespace BelneLia.AURegimePricing
 			oTierPrices = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[]) (
 				td.tblTierPrices.Select("TierID='" + m_sTierID + "'", "Precedence"));
 
+			// The grid lets go of the old view first: Mono's DataGrid, still bound, fails on the rows
+			// added below and then ignores every later change of its current cell.
+			dataGridTierPrices.DataSource = null;
 			m_dataTable.Rows.Clear();
 
 			foreach (BelneLia.ATUDataManager.TariffData.tblTierPricesRow tpRow in oTierPrices) 
