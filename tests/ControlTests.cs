@@ -147,6 +147,7 @@ namespace BelneLia.AURegimePricing.Tests
 				oKeyPress.Invoke(oBox, new object[] { oArgs });
 				return !oArgs.Handled;
 			};
+			Assert.True((bool)typeof(EditTextBox).GetMethod("IsInputKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oBox, new object[] { Keys.Tab }));
 			oBox.Text = "12.5";
 			char cSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 			Assert.False(fTaken('x'));
