@@ -312,7 +312,7 @@ namespace BelneLia.AURegimePricing
 
 					if(DateTime.Compare(oPeriodPrice.startDateTime, periodPriceCheckerEarly.startDateTime) < 0)
 					{
-						if(DateTime.Compare(oPeriodPrice.endDateTime, periodPriceCheckerEarly.endDateTime) <= 0)
+						if(DateTime.Compare(oPeriodPrice.endDateTime, periodPriceCheckerEarly.startDateTime) <= 0)
 						{
 							sortedPeriodsList.Add(oPeriodPrice.startDateTime, oPeriodPrice);
 						}
@@ -1044,7 +1044,7 @@ namespace BelneLia.AURegimePricing
 					periodChecker = startDateTime;
 					// Stops once an occurrence starts after dt. Weekend occurrences are stepped
 					// over without being tested.
-					while(DateTime.Compare(periodChecker, dt) < 0)
+					while(DateTime.Compare(periodChecker, dt) <= 0)
 					{
 						if(startDateTime.DayOfWeek != DayOfWeek.Sunday &&
 						   startDateTime.DayOfWeek != DayOfWeek.Saturday)
@@ -1090,7 +1090,7 @@ namespace BelneLia.AURegimePricing
 					periodChecker = startDateTime;
 					// The mirror of the weekday case: weekday occurrences are skipped and only
 					// Saturday/Sunday starts are tested.
-					while(DateTime.Compare(periodChecker, dt) < 0)
+					while(DateTime.Compare(periodChecker, dt) <= 0)
 					{
 						if(startDateTime.DayOfWeek == DayOfWeek.Sunday ||
 						   startDateTime.DayOfWeek == DayOfWeek.Saturday)
@@ -1150,7 +1150,7 @@ namespace BelneLia.AURegimePricing
             DateTime periodChecker = startDateTime;
             // Each day is tested by the weekday of its occurrence start. An occurrence that starts
             // on a set day and runs past midnight still counts for dt on the next day.
-            while (DateTime.Compare(periodChecker, dt) < 0)
+            while (DateTime.Compare(periodChecker, dt) <= 0)
             {
                 bool boolFound = false;
                 switch(startDateTime.DayOfWeek)
@@ -1246,7 +1246,7 @@ namespace BelneLia.AURegimePricing
       }
 
 			DateTime periodChecker = startDateTime;
-			while(DateTime.Compare(periodChecker, dt) < 0)
+			while(DateTime.Compare(periodChecker, dt) <= 0)
 			{
 				if(DateTime.Compare(dt, startDateTime) >= 0 && DateTime.Compare(dt, endDateTime) <= 0)
 				{
@@ -1265,7 +1265,7 @@ namespace BelneLia.AURegimePricing
 
 		/// <summary>
 		/// Works out a regime's start in the year after dt (goForward) or the year before, in dt's
-		/// month. NumericDay 0 ignores goForward and always adds one year.
+		/// month, at dt's time of day.
 		/// </summary>
 		private DateTime getNextYearlyRegimeStart(TariffData.tblRegimesRow oRegimeRow, DateTime dt, bool goForward)
 		{
@@ -1276,13 +1276,13 @@ namespace BelneLia.AURegimePricing
 			{
 				// Only the month is carried over from dt; the day is rebuilt by the
 				// YearlyDay/YearlyOccurs rule.
-				firstOfThisMonth = new DateTime(dt.Year + 1, dt.Month, 1);
-				lastOfThisMonth = new DateTime(dt.Year + 1, dt.Month, DateTime.DaysInMonth(dt.Year + 1, dt.Month));
+				firstOfThisMonth = new DateTime(dt.Year + 1, dt.Month, 1).Add(dt.TimeOfDay);
+				lastOfThisMonth = new DateTime(dt.Year + 1, dt.Month, DateTime.DaysInMonth(dt.Year + 1, dt.Month)).Add(dt.TimeOfDay);
 			}
 			else
 			{
-				firstOfThisMonth = new DateTime(dt.Year - 1, dt.Month, 1);
-				lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month));
+				firstOfThisMonth = new DateTime(dt.Year - 1, dt.Month, 1).Add(dt.TimeOfDay);
+				lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month)).Add(dt.TimeOfDay);
 			}
 		
 			int iRecurTerm = oRegimeRow.NumericDay;
@@ -1290,7 +1290,7 @@ namespace BelneLia.AURegimePricing
 			{
 				//On a Specific Date
 				case 0:
-					return dt.AddYears(1);
+					return dt.AddYears(goForward ? 1 : -1);
 
 				//On the (first, second, third, fourth, last) __
 				case 1: 
@@ -2280,8 +2280,7 @@ namespace BelneLia.AURegimePricing
 		          subPeriodsArray.Add(oPeriodPrice);
 		        }
 		        startDateTime = this.getNextYearlyRegimeStart(oRegimeRow, startDateTime, true);
-		        // The end is moved by the occurrence length, not rebuilt from the new start.
-		        endDateTime = endDateTime.Add(timeDif);
+		        endDateTime = startDateTime.Add(oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime));
 		        periodChecker = startDateTime;
 		      }
 		    }

@@ -93,6 +93,7 @@ namespace BelneLia.AURegimePricing.Tests
 			Assert.Equal(1.0, At(2026, 12, 14, 8));
 			Assert.Equal(1E+35, At(2026, 12, 14, 9, 30));
 			Assert.Equal(2.0, At(2026, 12, 14, 11));
+			Assert.Equal(2.0, At(2026, 12, 14, 10));
 			Assert.Equal(1E+35, At(2026, 12, 12, 11));
 			Assert.Equal(3.0, At(2026, 12, 12, 14));
 			Assert.Equal(1E+35, At(2026, 12, 14, 14));
@@ -105,6 +106,7 @@ namespace BelneLia.AURegimePricing.Tests
 			Regime("WedSun", new DateTime(2020, 1, 1, 9, 0, 0), new DateTime(2020, 1, 1, 17, 0, 0), 2, 4 + 64);
 			Price("WedSun", 1, 7.0);
 			Assert.Equal(7.0, At(2026, 12, 16, 10));
+			Assert.Equal(7.0, At(2026, 12, 16, 9));
 			Assert.Equal(7.0, At(2026, 12, 13, 10));
 			Assert.Equal(1E+35, At(2026, 12, 17, 10));
 			Assert.Equal(1E+35, At(2026, 12, 12, 10));
@@ -115,16 +117,24 @@ namespace BelneLia.AURegimePricing.Tests
 		public void YearlyRegimesFollowTheirDateOrTheirRuleInTheMonth()
 		{
 			Regime("Christmas", new DateTime(2020, 12, 25), new DateTime(2020, 12, 26), 3, 0);
-			Regime("SecondTuesday", new DateTime(2020, 7, 1), new DateTime(2020, 7, 2), 3, 1, "Tuesday", "second");
+			Regime("SecondTuesday", new DateTime(2020, 7, 1, 8, 0, 0), new DateTime(2020, 7, 1, 17, 0, 0), 3, 1, "Tuesday", "second");
 			Regime("FirstWeekday", new DateTime(2020, 8, 1), new DateTime(2020, 8, 2), 3, 1, "weekday", "first");
+			Regime("NewYearsEve", new DateTime(2026, 12, 31), new DateTime(2027, 1, 1), 3, 0).RangeStart = new DateTime(2026, 1, 1);
 			Price("Christmas", 1, 1.0);
 			Price("SecondTuesday", 2, 2.0);
 			Price("FirstWeekday", 3, 3.0);
+			Price("NewYearsEve", 4, 4.0);
 			Assert.Equal(1.0, At(2026, 12, 25, 10));
+			Assert.Equal(1.0, At(2026, 12, 25, 0));
 			Assert.Equal(1E+35, At(2026, 12, 24, 10));
-			// July 2026 starts on a Wednesday: its Tuesdays are the 7th and the 14th.
+			// The first occurrence is in RangeStart's own year.
+			Assert.Equal(4.0, At(2026, 12, 31, 10));
+			// July 2026 starts on a Wednesday: its Tuesdays are the 7th and the 14th. The rule keeps
+			// the regime's hours, 08:00 to 17:00.
 			Assert.Equal(2.0, At(2026, 7, 14, 10));
 			Assert.Equal(1E+35, At(2026, 7, 7, 10));
+			Assert.Equal(2.0, At(2026, 7, 14, 16));
+			Assert.Equal(1E+35, At(2026, 7, 14, 7));
 			// August 2026 starts on a Saturday: its first weekday is Monday the 3rd.
 			Assert.Equal(3.0, At(2026, 8, 3, 10));
 			Assert.Equal(1E+35, At(2026, 8, 1, 10));
@@ -157,7 +167,7 @@ namespace BelneLia.AURegimePricing.Tests
 		public void PeriodPriceIsTheTimeWeightedAverageWithItsBreakdown()
 		{
 			Regime("Peak", new DateTime(2020, 1, 1, 7, 0, 0), new DateTime(2020, 1, 1, 19, 0, 0), 1, 0);
-			Regime("OffPeak", new DateTime(2020, 1, 1, 19, 0, 0), new DateTime(2020, 1, 2, 7, 0, 0), 1, 0);
+			TariffData.tblRegimesRow oOffPeak = Regime("OffPeak", new DateTime(2020, 1, 1, 19, 0, 0), new DateTime(2020, 1, 2, 7, 0, 0), 1, 0);
 			Price("Peak", 1, 20.0);
 			Price("OffPeak", 2, 10.0);
 			DateTime dtFrom = new DateTime(2026, 12, 14, 17, 0, 0);
@@ -171,6 +181,20 @@ namespace BelneLia.AURegimePricing.Tests
 			Assert.Equal(new[] { dtFrom, dtFrom.AddHours(2) }, aStarts);
 			Assert.Equal(new[] { dtFrom.AddHours(2), dtTo }, aEnds);
 			Assert.Equal(new[] { 20.0, 10.0 }, aPrices);
+			Assert.Empty(m_aMessages);
+
+			// OffPeak all day, under Peak: 06:00 to 07:00 at 10 and 07:00 to 10:00 at 20.
+			oOffPeak.StartDateTime = new DateTime(2020, 1, 1);
+			oOffPeak.EndDateTime = new DateTime(2020, 1, 2);
+			Assert.Equal(17.5, m_oFunctions.getPeriodPriceForTier("T", new DateTime(2026, 12, 14, 6, 0, 0), new DateTime(2026, 12, 14, 10, 0, 0)), 9);
+
+			// Two New Year's Eves at 5, 12 hours each, with a one-off at 1 for the 8736 hours between.
+			m_oData.tblTierPrices.Clear();
+			Regime("NewYearsEve", new DateTime(2020, 12, 31), new DateTime(2021, 1, 1), 3, 0);
+			Regime("Between", new DateTime(2027, 1, 1), new DateTime(2027, 12, 31), 0, 0);
+			Price("NewYearsEve", 1, 5.0);
+			Price("Between", 2, 1.0);
+			Assert.Equal((24 * 5.0 + 8736) / 8760, m_oFunctions.getPeriodPriceForTier("T", new DateTime(2026, 12, 31, 12, 0, 0), new DateTime(2027, 12, 31, 12, 0, 0)), 9);
 			Assert.Empty(m_aMessages);
 		}
 
