@@ -692,8 +692,9 @@ namespace BelneLia.AURegimePricing
           //Calculate the start time based on the day of week occurance set in the regime
           bool stillSearching = false;
 
-          // The day is advanced before it is tested, so today is never chosen for a weekly reset.
-          // At least one bit must be set, or the loop never ends.
+          // Starts a day back so that today is tested first; a set day whose reset time has passed
+          // does not count. At least one bit must be set, or the loop never ends.
+          newDateTime = newDateTime.AddDays(-1);
           while(stillSearching == false)
           {
             newDateTime = newDateTime.AddDays(1);
@@ -741,12 +742,10 @@ namespace BelneLia.AURegimePricing
                   stillSearching = true;
                 break;
             }
+            stillSearching = stillSearching && DateTime.Compare(DateTime.Now, newDateTime) <= 0;
           }
 
-          if (DateTime.Compare(DateTime.Now, newDateTime) <= 0)
-            return newDateTime;
-          else
-            return newDateTime;
+          return newDateTime;
 
         //Monthly
         case 4:
@@ -767,10 +766,10 @@ namespace BelneLia.AURegimePricing
               else
                 return getNextMonthlyRegimeStart(oPeakRow, mnthlyResetStart, true);
 
-            //On the first of the month
+            //On the (first, second, third, fourth, last) __ of the month
             case 1:
-              DateTime mnthlyResetStart2 = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1, oPeakRow.ResetDate.Hour,
-                oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
+              DateTime mnthlyResetStart2 = getNextMonthlyRegimeStart(oPeakRow, new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1, oPeakRow.ResetDate.Hour,
+                oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second), false);
               while (DateTime.Compare(DateTime.Now, mnthlyResetStart2) > 0)
                 mnthlyResetStart2 = getNextMonthlyRegimeStart(oPeakRow, mnthlyResetStart2, true);
               return mnthlyResetStart2;
@@ -795,10 +794,10 @@ namespace BelneLia.AURegimePricing
               else
                 return getNextYearlyRegimeStart(oPeakRow, yrlyRegimeStart, true);
 
-            //On the first of the month
+            //On the (first, second, third, fourth, last) __ of ResetDate's month
             case 1:
-              DateTime yrlyRegimeStart2 = new DateTime(DateTime.Now.Year, oPeakRow.ResetDate.Month, 1, oPeakRow.ResetDate.Hour,
-                oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
+              DateTime yrlyRegimeStart2 = getNextYearlyRegimeStart(oPeakRow, new DateTime(DateTime.Now.Year - 1, oPeakRow.ResetDate.Month, 1, oPeakRow.ResetDate.Hour,
+                oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second), true);
               while (DateTime.Compare(DateTime.Now, yrlyRegimeStart2) > 0)
                 yrlyRegimeStart2 = getNextYearlyRegimeStart(oPeakRow, yrlyRegimeStart2, true);
               return yrlyRegimeStart2;
@@ -1502,14 +1501,14 @@ namespace BelneLia.AURegimePricing
 
       if (goForward)
       {
-        firstOfThisMonth = new DateTime(dt.Year, dt.Month, 1);
+        firstOfThisMonth = new DateTime(dt.Year, dt.Month, 1).Add(dt.TimeOfDay);
         firstOfThisMonth = firstOfThisMonth.AddMonths(1);
-        lastOfThisMonth = new DateTime(firstOfThisMonth.Year, firstOfThisMonth.Month, DateTime.DaysInMonth(firstOfThisMonth.Year, firstOfThisMonth.Month));
+        lastOfThisMonth = new DateTime(firstOfThisMonth.Year, firstOfThisMonth.Month, DateTime.DaysInMonth(firstOfThisMonth.Year, firstOfThisMonth.Month)).Add(dt.TimeOfDay);
       }
       else
       {
-        firstOfThisMonth = new DateTime(dt.Year, dt.Month, 1);
-        lastOfThisMonth = new DateTime(dt.Year, dt.Month, DateTime.DaysInMonth(dt.Year, dt.Month));
+        firstOfThisMonth = new DateTime(dt.Year, dt.Month, 1).Add(dt.TimeOfDay);
+        lastOfThisMonth = new DateTime(dt.Year, dt.Month, DateTime.DaysInMonth(dt.Year, dt.Month)).Add(dt.TimeOfDay);
       }
 
       int iRecurTerm = oPeakRow.NumericDay;
@@ -1719,13 +1718,13 @@ namespace BelneLia.AURegimePricing
 
       if (goForward)
       {
-        firstOfThisMonth = new DateTime(dt.Year + 1, dt.Month, 1);
-        lastOfThisMonth = new DateTime(dt.Year + 1, dt.Month, DateTime.DaysInMonth(dt.Year + 1, dt.Month));
+        firstOfThisMonth = new DateTime(dt.Year + 1, dt.Month, 1).Add(dt.TimeOfDay);
+        lastOfThisMonth = new DateTime(dt.Year + 1, dt.Month, DateTime.DaysInMonth(dt.Year + 1, dt.Month)).Add(dt.TimeOfDay);
       }
       else
       {
-        firstOfThisMonth = new DateTime(dt.Year - 1, dt.Month, 1);
-        lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month));
+        firstOfThisMonth = new DateTime(dt.Year - 1, dt.Month, 1).Add(dt.TimeOfDay);
+        lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month)).Add(dt.TimeOfDay);
       }
 
       int iRecurTerm = oPeakRow.NumericDay;

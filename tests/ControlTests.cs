@@ -275,10 +275,10 @@ namespace BelneLia.AURegimePricing.Tests
 			Ui.Get<CheckBox>(oDefinition, "checkBoxWednesday").Checked = true;
 			Ui.Click(oDefinition, "buttonOK");
 
-			DateTime dtNext = DateTime.Today.AddDays(1);
-			while (dtNext.DayOfWeek != DayOfWeek.Wednesday)
+			DateTime dtNext = DateTime.Today.AddHours(23);
+			while (dtNext.DayOfWeek != DayOfWeek.Wednesday || dtNext < DateTime.Now)
 				dtNext = dtNext.AddDays(1);
-			Assert.Equal(dtNext.AddHours(23), oDefinition.getPeakTime());
+			Assert.Equal(dtNext, oDefinition.getPeakTime());
 			TariffData.tblPeakResetRow oSaved = (TariffData.tblPeakResetRow)m_oDatabase.Load().tblPeakReset.Select("ContractID='C2'")[0];
 			Assert.Equal(new DateTime(2026, 1, 1, 23, 0, 0), oSaved.ResetDate);
 			Assert.Equal(2, oSaved.RecurrencePattern);

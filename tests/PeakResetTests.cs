@@ -26,11 +26,11 @@ namespace BelneLia.AURegimePricing.Tests
 		}
 
 		/// <summary>
-		/// The first day from today on (or from tomorrow) at 06:30 that is not past and that the rule allows.
+		/// The first day from today on at 06:30 that is not past and that the rule allows.
 		/// </summary>
-		private static DateTime FirstDay(int nFirst, Func<DayOfWeek, bool> fAllowed)
+		private static DateTime FirstDay(Func<DayOfWeek, bool> fAllowed)
 		{
-			DateTime dtDay = DateTime.Today.AddDays(nFirst).AddHours(6.5);
+			DateTime dtDay = DateTime.Today.AddHours(6.5);
 			while (dtDay < DateTime.Now || !fAllowed(dtDay.DayOfWeek))
 			{
 				dtDay = dtDay.AddDays(1);
@@ -54,17 +54,20 @@ namespace BelneLia.AURegimePricing.Tests
 		public void DailyGivesTheNextDayThatTheVariantAllows()
 		{
 			DateTime dtTime = new DateTime(2020, 1, 1, 6, 30, 0);
-			Assert.Equal(FirstDay(0, eDay => true), Next(dtTime, 1, 0));
-			Assert.Equal(FirstDay(0, eDay => !IsWeekend(eDay)), Next(dtTime, 1, 1));
-			Assert.Equal(FirstDay(0, IsWeekend), Next(dtTime, 1, 2));
+			Assert.Equal(FirstDay(eDay => true), Next(dtTime, 1, 0));
+			Assert.Equal(FirstDay(eDay => !IsWeekend(eDay)), Next(dtTime, 1, 1));
+			Assert.Equal(FirstDay(IsWeekend), Next(dtTime, 1, 2));
 		}
 
 		[Fact]
-		public void WeeklyGivesTheNextMaskedDayAfterToday()
+		public void WeeklyGivesTheNextMaskedDayFromToday()
 		{
 			// 4 is Wednesday and 64 Sunday.
-			Assert.Equal(FirstDay(1, eDay => eDay == DayOfWeek.Wednesday || eDay == DayOfWeek.Sunday),
+			Assert.Equal(FirstDay(eDay => eDay == DayOfWeek.Wednesday || eDay == DayOfWeek.Sunday),
 				Next(new DateTime(2020, 1, 1, 6, 30, 0), 2, 4 + 64));
+			// Today's bit (1 is Monday) with its reset time still ahead: today.
+			DateTime dtLate = DateTime.Today.AddSeconds(86399);
+			Assert.Equal(dtLate, Next(dtLate, 2, 1 << ((int)dtLate.DayOfWeek + 6) % 7));
 		}
 
 		[Fact]
@@ -84,6 +87,10 @@ namespace BelneLia.AURegimePricing.Tests
 			DateTime dtFirst = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
 			Assert.Equal(dtFirst.AddMonths(1), Next(dtFirst, 4, 1, "day", "first"));
 			Assert.Equal(dtFirst.AddYears(1), Next(dtFirst, 3, 1, "day", "first"));
+			// The last day of this month at 23:59:59 is still ahead, and keeps its time of day.
+			DateTime dtLast = dtFirst.AddMonths(1).AddSeconds(-1);
+			Assert.Equal(dtLast, Next(dtLast, 4, 1, "day", "last"));
+			Assert.Equal(dtLast, Next(dtLast, 3, 1, "day", "last"));
 		}
 
 		[Fact]
