@@ -2,6 +2,7 @@ namespace RegimeHost
 {
 	using System;
 	using System.Globalization;
+	using System.Reflection;
 	using System.Windows.Forms;
 	using Microsoft.Win32;
 	using BelneLia.AURegimePricing;
@@ -35,9 +36,11 @@ namespace RegimeHost
 				Console.Error.WriteLine("usage: RegimeHost.exe regimes | tier <TierID> | peakreset <ContractID> | price <TierID> <time> | period <TierID> <from> <to> | nextreset <ContractID>");
 				return 2;
 			}
-			// The library reads the database from these two values; the stand-in listens on this machine.
+			// The library reads the database from these two values under its Databases key for
+			// version 38.0, taken here from its own constants; the stand-in listens on this machine.
 			string sPort = Environment.GetEnvironmentVariable("TARIFF_PORT") ?? "14330";
-			RegistryKey oKey = Registry.CurrentUser.CreateSubKey(@"Software\Belnelia\Aspen Utilities\38.0\Databases");
+			Func<string, string> fConstant = sName => (string)typeof(RegimeFunctions).GetField(sName, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			RegistryKey oKey = Registry.CurrentUser.CreateSubKey(fConstant("ATUTILTYKEY") + "38.0" + fConstant("ATDBKEY"));
 			oKey.SetValue("TariffProvider", "SqlClient");
 			oKey.SetValue("TariffData", "127.0.0.1," + sPort);
 			oKey.Close();

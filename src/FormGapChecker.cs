@@ -192,8 +192,7 @@ namespace BelneLia.AURegimePricing
 		private void FormGapChecker_Load(object sender, System.EventArgs e)
 		{
 			this.Text = "Test regimes for tier - " + m_sTierID;
-			// OnMessage needs a subscriber before RegimeFunctions fires anything. The handler only
-			// collects, so messages fired after the dialog has closed do no harm.
+			// The handler only collects, so messages fired after the dialog has closed do no harm.
 			m_oEventSink = new RegimeEditorEvent();
 			m_oEventSink.OnMessage += new Message(this.eventSink_OnMessage);
 			m_oRegimeFunctions.AddEventSink(m_oEventSink);

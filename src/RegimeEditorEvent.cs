@@ -28,18 +28,15 @@ namespace BelneLia.AURegimePricing
         /// </summary>
         public virtual void FireButtonClickEvent(bool CancelChanges)
         {
-            // A handler must be attached before this is called: with no subscriber the event field
-            // is null and Invoke throws a NullReferenceException.
-            OnClickButton.Invoke(CancelChanges);
+            // An event with no subscriber is not raised.
+            OnClickButton?.Invoke(CancelChanges);
         }
         /// <summary>
         /// Method to raise an event for when we should display a message.
         /// </summary>
         public virtual void FireMessageEvent(string message, RegimeFunctions.ATEseverity severity)
         {
-            // The same rule applies here: the host must subscribe to OnMessage before any message
-            // is fired, or Invoke throws on the null event.
-            OnMessage.Invoke(message, severity);
+            OnMessage?.Invoke(message, severity);
         }
     }
 }

@@ -674,6 +674,7 @@ namespace BelneLia.AURegimePricing
 			}
 			else
 			{
+				menuItemAdd.Enabled = true;
 				// Tree nodes are told apart only by their ImageIndex. InitialiseDisplay gives root
 				// regime nodes TVIMG_REGIME_NRM and child tier nodes TVIMG_TIER_NRM, so changing
 				// either constant changes which menu items appear.

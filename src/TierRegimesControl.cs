@@ -663,12 +663,10 @@ namespace BelneLia.AURegimePricing
 				int nSwapNum = (int)drPrevRegime["Precedence"];
 				drPrevRegime["Precedence"] = drCurrentRegime["Precedence"];
 				drCurrentRegime["Precedence"] = nSwapNum;
+				int nRowSelected = this.dataGridTierPrices.CurrentRowIndex;
 				this.displayGUI();
-				// After the swap nSwapNum is the moved row's new precedence, and the row index is
-				// taken as precedence - 1. This holds only while precedences run 1..n without
-				// gaps. For example, moving the row at index 2 (precedence 3) up gives precedence
-				// 2 and index 1.
-				this.dataGridTierPrices.CurrentRowIndex = nSwapNum - 1;
+				// The moved row stays current, one row up.
+				this.dataGridTierPrices.CurrentRowIndex = nRowSelected - 1;
 			}
 		}
 
@@ -686,8 +684,9 @@ namespace BelneLia.AURegimePricing
 				int nSwapNum = (int)drNextRegime["Precedence"];
 				drNextRegime["Precedence"] = drCurrentRegime["Precedence"];
 				drCurrentRegime["Precedence"] = nSwapNum;
+				int nRowSelected = this.dataGridTierPrices.CurrentRowIndex;
 				this.displayGUI();
-				this.dataGridTierPrices.CurrentRowIndex = nSwapNum - 1;
+				this.dataGridTierPrices.CurrentRowIndex = nRowSelected + 1;
 			}
 		}
 

@@ -90,7 +90,14 @@ namespace BelneLia.AURegimePricing.Tests
 			AnswerRegimeDialog("Xmas", "buttonOK");
 			Ui.Click(oView, "menuItemEdit");
 			string[] aOffered = null;
+			// A popup with nothing selected, then one on a regime: Associate is offered again.
+			ContextMenu oMenu = Ui.Get<ContextMenu>(oView, "rmbMenu");
+			MethodInfo oPopup = typeof(Menu).Assembly.GetType("System.Windows.Forms.ContextMenu").GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance);
+			oTree.SelectedNode = null;
+			oPopup.Invoke(oMenu, new object[] { EventArgs.Empty });
 			oTree.SelectedNode = Node(oTree.Nodes, "OffPeak");
+			oPopup.Invoke(oMenu, new object[] { EventArgs.Empty });
+			Assert.True(Ui.Get<MenuItem>(oView, "menuItemAdd").Enabled);
 			Ui.OnDialog<FormSelectRegimeToAdd>(oForm =>
 			{
 				ListBox oList = Ui.Get<ListBox>(oForm, "listBoxEntries");
@@ -128,12 +135,17 @@ namespace BelneLia.AURegimePricing.Tests
 			DataGrid oGrid = Ui.Get<DataGrid>(oControl, "dataGridTierPrices");
 			Assert.Equal(new[] { "Christmas", "Peak", "OffPeak", "Weekend" }, Grid(oGrid, 0));
 
+			// Precedences 1, 3, 4, 5, as Disassociate leaves them: the moved row stays current.
+			foreach (TariffData.tblTierPricesRow oRow in Ui.Get<TariffData>(oControl, "td").tblTierPrices.Select("TierID='T1' AND Precedence > 1"))
+				oRow.Precedence++;
 			oGrid.CurrentRowIndex = 0;
 			Ui.Click(oControl, "buttonPrecedenceDown");
 			Assert.Equal(new[] { "Peak", "Christmas", "OffPeak", "Weekend" }, Grid(oGrid, 0));
+			Assert.Equal(1, oGrid.CurrentRowIndex);
 			oGrid.CurrentRowIndex = 3;
 			Ui.Click(oControl, "buttonPrecedenceUp");
 			Assert.Equal(new[] { "Peak", "Christmas", "Weekend", "OffPeak" }, Grid(oGrid, 0));
+			Assert.Equal(2, oGrid.CurrentRowIndex);
 
 			// The Price box takes digits and one decimal separator; Tab or Enter on the last row keeps the value.
 			TextBox oBox = Ui.Get<TextBox>(oControl, "textBoxGridEdit");
@@ -174,6 +186,9 @@ namespace BelneLia.AURegimePricing.Tests
 			Assert.Equal("click cancel=False", m_aHeard.Last());
 			Ui.Click(oControl, "buttonCancel");
 			Assert.Equal("click cancel=True", m_aHeard.Last());
+			// A sink with no handlers: OK saves and raises nothing.
+			oControl.AddEventSink(null);
+			Ui.Click(oControl, "buttonOK");
 		}
 
 		[Fact]

@@ -161,6 +161,9 @@ namespace BelneLia.AURegimePricing.Tests
 			Price("Outage", 1, 3.0);
 			Assert.Equal(1E+35, At(2026, 3, 2, 8));
 			Assert.Equal(new[] { "ERROR_SEVERITY_WARNING: The date and time entered does not fit in a regime defined for this tier" }, m_aMessages);
+			// A sink with no handlers: the warning is not raised.
+			m_oFunctions.AddEventSink(null);
+			Assert.Equal(1E+35, At(2026, 3, 2, 8));
 		}
 
 		[Fact]

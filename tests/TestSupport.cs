@@ -17,7 +17,15 @@ namespace BelneLia.AURegimePricing.Tests
 	/// </summary>
 	public sealed class TariffDatabase : IDisposable
 	{
-		public const string DATABASES_KEY = @"Software\Belnelia\Aspen Utilities\38.0\Databases";
+		/// <summary>
+		/// The key that RegimeFunctions reads, from its own constants.
+		/// </summary>
+		public static readonly string DATABASES_KEY = Constant("ATUTILTYKEY") + "38.0" + Constant("ATDBKEY");
+
+		private static string Constant(string sName)
+		{
+			return (string)typeof(RegimeFunctions).GetField(sName, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		}
 		private readonly TariffServer m_oServer;
 
 		public TariffDatabase(string sSeedPath = null)
