@@ -306,7 +306,9 @@ namespace BelneLia.AURegimePricing
 
 					// Sub-periods are merged in the order they were produced, which follows
 					// Precedence and then child regimes before parents. Periods already in the
-					// list win, and a later period only fills the time they leave uncovered.
+					// list win, and a later period only fills the time they leave uncovered: each
+					// branch keeps one piece and hands the part past the kept period that split it
+					// back to this loop as the next sub-period.
 					PeriodPrice periodPriceCheckerEarly = (PeriodPrice) sortedPeriodsList.GetByIndex(0);
 					PeriodPrice periodPriceCheckerLate = (PeriodPrice) sortedPeriodsList.GetByIndex(sortedPeriodsList.Count - 1);
 
@@ -324,6 +326,7 @@ namespace BelneLia.AURegimePricing
 							// the hours gives the hourly rate back. For example, 40 over 4 hours
 							// is 10 per hour; clipped to 1 hour it becomes 10.
 							oPeriodPrice.price = (oPeriodPrice.price / ts.TotalHours);
+							handBackSubPeriod(i + 1, periodPriceCheckerEarly.endDateTime, oPeriodPrice.endDateTime, oPeriodPrice.price);
 							// This period starts before the earliest kept period and runs past its
 							// start, so it is cut to end where that period begins.
 							oPeriodPrice.endDateTime = periodPriceCheckerEarly.startDateTime;
@@ -352,8 +355,9 @@ namespace BelneLia.AURegimePricing
 							// Back to an hourly rate before clipping, so the cost can be rescaled
 							// to the shorter span.
 							oPeriodPrice.price = (oPeriodPrice.price / ts.TotalHours);
-							// This period runs past the latest kept period, so only the part after
-							// that period's end is kept.
+							handBackSubPeriod(i + 1, oPeriodPrice.startDateTime, periodPriceCheckerLate.startDateTime, oPeriodPrice.price);
+							// This period runs past the latest kept period, so the part after that
+							// period's end is kept here.
 							oPeriodPrice.startDateTime = periodPriceCheckerLate.endDateTime;
 							ts = oPeriodPrice.endDateTime.Subtract(oPeriodPrice.startDateTime);
 							if (ts.TotalHours>0)
@@ -377,13 +381,13 @@ namespace BelneLia.AURegimePricing
 							PeriodPrice periodPriceChecker = (PeriodPrice) sortedPeriodsList.GetByIndex(j);
 							PeriodPrice periodPriceChecker2 = (PeriodPrice) sortedPeriodsList.GetByIndex(j+1);
 
-							// Finds the kept period j whose span holds this period's start, with a
-							// gap or touching boundary before period j+1.
+							// Finds the kept period j whose span, or the gap after it, holds this
+							// period's start, with a gap or touching boundary before period j+1.
 							if(DateTime.Compare(oPeriodPrice.startDateTime, periodPriceChecker.startDateTime) >= 0 &&
-							   DateTime.Compare(oPeriodPrice.startDateTime, periodPriceChecker.endDateTime) <= 0 &&
+							   DateTime.Compare(oPeriodPrice.startDateTime, periodPriceChecker2.startDateTime) < 0 &&
 							   DateTime.Compare(periodPriceChecker.endDateTime, periodPriceChecker2.startDateTime) <= 0)
 							{
-								if(DateTime.Compare(oPeriodPrice.startDateTime, periodPriceChecker.endDateTime) != 0)
+								if(DateTime.Compare(oPeriodPrice.startDateTime, periodPriceChecker.endDateTime) < 0)
 								{
 									// The new period starts inside period j, so its start moves up
 									// to j's end and j keeps priority.
@@ -400,6 +404,7 @@ namespace BelneLia.AURegimePricing
 										periodPriceChecker2 = (PeriodPrice) sortedPeriodsList.GetByIndex(k);
 										if(DateTime.Compare(oPeriodPrice.endDateTime, periodPriceChecker2.startDateTime) >= 0)
 										{
+											handBackSubPeriod(i + 1, periodPriceChecker2.endDateTime, oPeriodPrice.endDateTime, oPeriodPrice.price);
 											oPeriodPrice.endDateTime = periodPriceChecker2.startDateTime;
 											notFound = true;
 										}
@@ -469,6 +474,19 @@ namespace BelneLia.AURegimePricing
 				// breakdown.
 				StartToEndTimeCompleted = false;
 				return 1E+35;
+			}
+		}
+
+		/// <summary>
+		/// Inserts the part of a sub-period that a kept period cut off into subPeriodsArray at
+		/// nIndex, at the same hourly rate, so the merge loop takes it next. An empty part is not
+		/// handed back.
+		/// </summary>
+		private void handBackSubPeriod(int nIndex, DateTime startDateTime, DateTime endDateTime, double hourlyRate)
+		{
+			if(DateTime.Compare(startDateTime, endDateTime) < 0)
+			{
+				subPeriodsArray.Insert(nIndex, new PeriodPrice(startDateTime, endDateTime, endDateTime.Subtract(startDateTime).TotalHours * hourlyRate));
 			}
 		}
 

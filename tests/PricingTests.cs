@@ -190,6 +190,8 @@ namespace BelneLia.AURegimePricing.Tests
 			oOffPeak.StartDateTime = new DateTime(2020, 1, 1);
 			oOffPeak.EndDateTime = new DateTime(2020, 1, 2);
 			Assert.Equal(17.5, m_oFunctions.getPeriodPriceForTier("T", new DateTime(2026, 12, 14, 6, 0, 0), new DateTime(2026, 12, 14, 10, 0, 0)), 9);
+			// Over the whole day OffPeak also runs past Peak: 12 hours at 20 and 12 at 10.
+			Assert.Equal(15.0, m_oFunctions.getPeriodPriceForTier("T", new DateTime(2026, 12, 14), new DateTime(2026, 12, 15)), 9);
 
 			// Two New Year's Eves at 5, 12 hours each, with a one-off at 1 for the 8736 hours between.
 			m_oData.tblTierPrices.Clear();
@@ -198,6 +200,24 @@ namespace BelneLia.AURegimePricing.Tests
 			Price("NewYearsEve", 1, 5.0);
 			Price("Between", 2, 1.0);
 			Assert.Equal((24 * 5.0 + 8736) / 8760, m_oFunctions.getPeriodPriceForTier("T", new DateTime(2026, 12, 31, 12, 0, 0), new DateTime(2027, 12, 31, 12, 0, 0)), 9);
+			Assert.Empty(m_aMessages);
+
+			// One-offs on 2026-12-14: Morning 08:00 to 12:00 at 1 and Evening 15:00 to 17:00 at 2, then
+			// Mid 13:00 to 14:00 at 3, which starts between them, and Day all day at 4 beneath.
+			m_oData.tblTierPrices.Clear();
+			DateTime dtDay = new DateTime(2026, 12, 14);
+			Regime("Morning", dtDay.AddHours(8), dtDay.AddHours(12), 0, 0);
+			Regime("Evening", dtDay.AddHours(15), dtDay.AddHours(17), 0, 0);
+			Regime("Mid", dtDay.AddHours(13), dtDay.AddHours(14), 0, 0);
+			Regime("Day", dtDay, dtDay.AddDays(1), 0, 0);
+			Price("Morning", 1, 1.0);
+			Price("Evening", 2, 2.0);
+			Price("Mid", 3, 3.0);
+			Price("Day", 4, 4.0);
+			// Day fills 12:00 to 13:00 and 14:00 to 15:00: (4 + 4 + 3 + 4 + 4) / 9.
+			Assert.Equal(19.0 / 9, m_oFunctions.getPeriodPriceForTier("T", dtDay.AddHours(8), dtDay.AddHours(17)), 9);
+			// Day starts before Evening ends and runs past it to 20:00, 3 more hours at 4.
+			Assert.Equal(31.0 / 12, m_oFunctions.getPeriodPriceForTier("T", dtDay.AddHours(8), dtDay.AddHours(20)), 9);
 			Assert.Empty(m_aMessages);
 		}
 
