@@ -40,7 +40,8 @@ namespace BelneLia.AURegimePricing
 		/// </summary>
 		private SortedList sortedPeriodsList=null;
 		/// <summary>
-		/// Raw sub-periods in production order, each priced as rate × hours, before merging.
+		/// Raw sub-periods in production order, each priced as rate × hours, before merging. The
+		/// merge inserts the pieces it hands back after the sub-period they came from.
 		/// </summary>
 		private ArrayList subPeriodsArray=null;
 		/// <summary>
