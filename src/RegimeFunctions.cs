@@ -846,6 +846,7 @@ namespace BelneLia.AURegimePricing
 	    }
 	    // A missing TariffData value gives a null data source inside the returned string.
 	    string sDataSource = (string) oRegistryKey.GetValue("TariffData");
+	    oRegistryKey.Close();
 
 	    return "Data Source=" + sDataSource;
 	  }
@@ -2505,6 +2506,7 @@ namespace BelneLia.AURegimePricing
         sProvider = (string)oRegistryKey.GetValue(ProviderValue);
         if (sDataSource == null || sDataSource.Length == 0 || sProvider == null || sProvider.Length == 0)
         {
+          oRegistryKey.Close();
           oRegistryKey = Registry.LocalMachine.OpenSubKey(@sRegistryKeyProductVersion);
           if (oRegistryKey != null)
           {
@@ -2513,6 +2515,8 @@ namespace BelneLia.AURegimePricing
           }
         }
       }
+      if (oRegistryKey != null)
+        oRegistryKey.Close();
       // Throws unless both values were found in one of the two hives.
       if (sDataSource == null || sDataSource.Length == 0 || sProvider == null || sProvider.Length == 0)
       {

@@ -744,6 +744,7 @@ namespace BelneLia.AURegimePricing
 			// key as required by controls
 			RegistryKey inproc = k.CreateSubKey("MiscStatus");
 			inproc.SetValue("", "131457");
+			inproc.Close();
 
 			// Next open up InprocServer32
 			RegistryKey serverKey = k.OpenSubKey("InprocServer32",true);
@@ -761,7 +762,7 @@ namespace BelneLia.AURegimePricing
 
 			// just in case there is no version info - ie during build process,
 			// then set it to some default value
-			if (sVersion == "0.0.0.0")
+			if (sVersion == "0.0")
 				sVersion = "25.0.0.1";
 
 			ver.SetValue("",sVersion);	
@@ -798,7 +799,8 @@ namespace BelneLia.AURegimePricing
 			// Open HKCR\CLSID\{guid}\InprocServer32 for write access   
 			RegistryKey ipsk = k.OpenSubKey("InprocServer32",true);
 
-			k.DeleteSubKey("CodeBase",false);   
+			ipsk.DeleteValue("CodeBase",false);   
+			ipsk.Close();
 			// Delete the 'TypeLib' Key   
 			k.DeleteSubKey("TypeLib",false);   
 

@@ -484,6 +484,7 @@ namespace BelneLia.AURegimePricing
 				// work around to avoid getting stale data from previous installs remaining in HKEY_CURRENT_USER 
 				if (DataPath == null || DataPath.Length == 0 || ProviderInfo == null || ProviderInfo.Length == 0) 
 				{
+					oRegKey.Close();
 					oRegKey = Registry.LocalMachine.OpenSubKey(sKey);
 					if (oRegKey != null) 
 					{
@@ -492,6 +493,8 @@ namespace BelneLia.AURegimePricing
 					}
 				}
 			}
+			if (oRegKey != null)
+				oRegKey.Close();
 
 			if (DataPath == null || DataPath.Length == 0 || ProviderInfo == null || ProviderInfo.Length == 0) 
 			{
@@ -1149,13 +1152,14 @@ namespace BelneLia.AURegimePricing
 			k1.Close();
 			RegistryKey key2=k.CreateSubKey( "MiscStatus" );
 			key2.SetValue("","131457");
+			key2.Close();
 			RegistryKey key3 = k.OpenSubKey("InprocServer32", true);
 			key3.SetValue("CodeBase",System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
 			key3.Close();
 			RegistryKey key4=k.CreateSubKey( "Version" );
 			System.Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 			string temp = string.Format("{0}.{1}", ver.Major, ver.Minor);
-			if(temp == "0.0.0.0")
+			if(temp == "0.0")
 				temp = "27.0.0.1";
 			key4.SetValue("", temp);
 			key4.Close();
@@ -1175,7 +1179,8 @@ namespace BelneLia.AURegimePricing
 			k.DeleteSubKey( "Control", false );
 			k.DeleteSubKey( "MiscStatus", false );
 			RegistryKey key3 = k.OpenSubKey("InprocServer32", true);
-			k.DeleteSubKey( "CodeBase", false );
+			key3.DeleteValue( "CodeBase", false );
+			key3.Close();
 			k.DeleteSubKey( "TypeLib", false );
 			k.DeleteSubKey( "Version", false );
 			k.Close();
