@@ -143,13 +143,14 @@ namespace BelneLia.AURegimePricing
 		  try
 		  {
 			  m_TariffData = PopulateDataSet();
+			  SetUpAdapters();
 		  }
 		  catch (Exception oException)
 		  {
 			  throw oException;
 		  }
 
-		  return null;
+		  return m_TariffData;
 	  }
 
 
@@ -185,13 +186,14 @@ namespace BelneLia.AURegimePricing
 			try
 			{
 				m_TariffData = PopulateDataSet();
+				SetUpAdapters();
 			}
 			catch (Exception oException)
 			{
 				throw oException;
 			}
 
-			return null;
+			return m_TariffData;
 		}
 
 		/// <summary>
@@ -237,7 +239,7 @@ namespace BelneLia.AURegimePricing
 			{
 				// The regime id is the text after the first '.' in the tier-price ID. With no '.',
 				// IndexOf returns -1 and the whole ID is used.
-				RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1) + "'");
+				RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1).Replace("'", "''") + "'");
 				if (RegimeRows.Length != 0)
 				{
 					oRegimeRow = (TariffData.tblRegimesRow)RegimeRows.GetValue(0);
@@ -281,7 +283,7 @@ namespace BelneLia.AURegimePricing
 			foreach (TariffData.tblTierPricesRow TierRow in TierRows)
 			{
 				//Get the regime row that corresponds with this association
-				TariffData.tblRegimesRow[] RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1) + "'");
+				TariffData.tblRegimesRow[] RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1).Replace("'", "''") + "'");
 				// Each tier-price row must have a matching regime row. GetValue(0) on an empty
 				// result throws.
 				TariffData.tblRegimesRow oRegimeRow = (TariffData.tblRegimesRow)RegimeRows.GetValue(0);
@@ -2318,7 +2320,7 @@ namespace BelneLia.AURegimePricing
 		private bool testParentRegime (TariffData.tblRegimesRow oRegime, DateTime dt)
 		{
 			//Query for any files with parent regime that involves the current regime	
-            TariffData.tblRegimesRow[] ChildRegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("ParentRegime='" + oRegime.RegimeID + "'");
+            TariffData.tblRegimesRow[] ChildRegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("ParentRegime='" + oRegime.RegimeID.Replace("'", "''") + "'");
 
 			foreach(TariffData.tblRegimesRow oChildRegimeRow in ChildRegimeRows)
 			{
@@ -2372,7 +2374,7 @@ namespace BelneLia.AURegimePricing
 		private bool testParentRegime (TariffData.tblRegimesRow oRegime, DateTime startTime, DateTime endTime, double price)
 		{
 			//Query for any files with parent regime that involves the current regime
-            TariffData.tblRegimesRow[] ChildRegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("ParentRegime='" + oRegime.RegimeID + "'");
+            TariffData.tblRegimesRow[] ChildRegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("ParentRegime='" + oRegime.RegimeID.Replace("'", "''") + "'");
 			
 			foreach(TariffData.tblRegimesRow oChildRegimeRow in ChildRegimeRows)
 			{

@@ -41,6 +41,10 @@ namespace BelneLia.AURegimePricing.Tests
 			oFunctions = new RegimeFunctions();
 			oFunctions.Connect(m_oDatabase.ConnectionString);
 			AssertSeed(oFunctions.getRegimes());
+			// It saves as Connect() does.
+			((TariffData.tblTierPricesRow)oFunctions.Regimes.tblTierPrices.Select("ID='T1.Peak'")[0]).Price = 22.5;
+			oFunctions.UpdateRegimeValues();
+			Assert.Equal(22.5, ((TariffData.tblTierPricesRow)m_oDatabase.Load().tblTierPrices.Select("ID='T1.Peak'")[0]).Price);
 			oFunctions = new RegimeFunctions();
 			oFunctions.Connect(new SqlConnection(m_oDatabase.ConnectionString));
 			AssertSeed(oFunctions.getRegimes());

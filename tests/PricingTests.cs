@@ -45,9 +45,10 @@ namespace BelneLia.AURegimePricing.Tests
 		public void PrecedenceDecidesBetweenRegimesThatBothFit()
 		{
 			Regime("A", new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), 0, 0);
-			Regime("B", new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), 0, 0);
+			// A quote in a regime's name is part of the name.
+			Regime("B's", new DateTime(2026, 1, 1), new DateTime(2026, 12, 31), 0, 0);
 			Price("A", 2, 1.0);
-			TariffData.tblTierPricesRow oB = Price("B", 1, 2.0);
+			TariffData.tblTierPricesRow oB = Price("B's", 1, 2.0);
 			Assert.Equal(2.0, At(2026, 6, 1, 12));
 			oB.Precedence = 3;
 			Assert.Equal(1.0, At(2026, 6, 1, 12));
