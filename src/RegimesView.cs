@@ -285,7 +285,7 @@ namespace BelneLia.AURegimePricing
             // for each row returned, look for associated tier pricing row
             foreach (tblRegimesRow trCurrentRow in trrRows)
             {
-				tblTierPriceRegimeRow[] ttprRows = (tblTierPriceRegimeRow[])td.tblTierPriceRegime.Select("RegimeID='" + trCurrentRow.RegimeID + "'");
+				tblTierPriceRegimeRow[] ttprRows = (tblTierPriceRegimeRow[])td.tblTierPriceRegime.Select("RegimeID='" + trCurrentRow.RegimeID.Replace("'", "''") + "'");
 				
 				// Tier nodes are built first so that each regime node receives its children in its
 				// constructor.
@@ -369,7 +369,7 @@ namespace BelneLia.AURegimePricing
                 // go find out if there are any associated records in the
                 // tariff data table
                 tblTierPricesRow[] trrAssocRows =
-                    (tblTierPricesRow[])td.tblTierPrices.Select("ID LIKE '*." + trCurrentRow.RegimeID +
+                    (tblTierPricesRow[])td.tblTierPrices.Select("ID LIKE '*." + trCurrentRow.RegimeID.Replace("'", "''") +
                     "'");
                 tblTierPricesRow trAssocRegime = null;
                 if ((null != trrAssocRows) && (trrAssocRows.Length > 0))
@@ -404,8 +404,8 @@ namespace BelneLia.AURegimePricing
 		{
 			// find the regime from the regime pricing table
 			string sName = treeViewRegimes.SelectedNode.Text;
-			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID='" + sName + "'"));
-			tblRegimesRow[] rowRegime = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sName + "'"));
+			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID='" + sName.Replace("'", "''") + "'"));
+			tblRegimesRow[] rowRegime = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sName.Replace("'", "''") + "'"));
 			// GetValue(0) throws if no regime row matches the selected node's text.
 			tblRegimesRow rego = (tblRegimesRow)rowRegime.GetValue(0);
 
@@ -424,7 +424,7 @@ namespace BelneLia.AURegimePricing
 					// go update all the tiers whos ids contain this
 					// regime, so that they're contained with the new one too
 					tblTierPriceRegimeRow[] trrRows =
-						(tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID = '" + rego.RegimeID+ "'"));
+						(tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID = '" + rego.RegimeID.Replace("'", "''") + "'"));
 					// Link rows are selected by the new RegimeID. Each one found gets its ID, its
 					// TierPriceID and its matching tblTierPrices ID rebuilt from TierID and
 					// RegimeID.
@@ -433,7 +433,7 @@ namespace BelneLia.AURegimePricing
 						// The tier price row is looked up by the old link ID, so this lookup must
 						// run before tRow.ID is rebuilt on the next lines. GetValue(0) throws if
 						// no tier price row carries that ID.
-						tblTierPricesRow[] ttprrs = (tblTierPricesRow[])(td.tblTierPrices).Select("ID = '" + tRow.ID +"'");
+						tblTierPricesRow[] ttprrs = (tblTierPricesRow[])(td.tblTierPrices).Select("ID = '" + tRow.ID.Replace("'", "''") + "'");
 						tblTierPricesRow ttprr = (tblTierPricesRow)ttprrs.GetValue(0);
 						// Every link key has the form TierID + "." + RegimeID. For example, tier
 						// "T1" in regime "R2" gives "T1.R2". Add, Disassociate and Delete all find
@@ -480,7 +480,7 @@ namespace BelneLia.AURegimePricing
             foreach (TiersRow trCurrentRow in trrRows)
 			{
 				trrAssocRows = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("ID = '"+ trCurrentRow.TierID
-					+ "." + sRegimeID + "'"));
+					+ "." + sRegimeID.Replace("'", "''") + "'"));
 				if (trrAssocRows.Length != 0)
 				{
 					trAssocRegime = (tblTierPriceRegimeRow)trrAssocRows.GetValue(0);
@@ -520,8 +520,8 @@ namespace BelneLia.AURegimePricing
 					sraDialog.SelectedRegime);
 
                 tblTierPriceRegimeRow[] tTprrSel = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime).Select("RegimeID='" +
-                    sRegimeID + "'");
-                tblRegimesRow[] rowSel = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sRegimeID + "'"));
+                    sRegimeID.Replace("'", "''") + "'");
+                tblRegimesRow[] rowSel = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sRegimeID.Replace("'", "''") + "'"));
 
                 // The link row's ID and TierPriceID both equal the ID of the tier price row added
                 // above, in the form "tier.regime".
@@ -600,11 +600,11 @@ namespace BelneLia.AURegimePricing
 		private void menuItemRemove_Click(object sender, System.EventArgs e)
 		{
 			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("ID = '" 
-				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text + "'"));
+				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text.Replace("'", "''") + "'"));
 			tblTierPriceRegimeRow rowToDelete = (tblTierPriceRegimeRow)trr.GetValue(0);
 			rowToDelete.Delete();
 			tblTierPricesRow[] ttrr = (tblTierPricesRow[])(td.tblTierPrices.Select("ID = '" 
-				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text + "'"));
+				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text.Replace("'", "''") + "'"));
 			tblTierPricesRow rowToDelete2 = (tblTierPricesRow)ttrr.GetValue(0);
 			rowToDelete2.Delete();
 			// The message reads SelectedNode and its Parent, so it must run before
@@ -624,9 +624,9 @@ namespace BelneLia.AURegimePricing
 		private void menuItemDelete_Click(object sender, System.EventArgs e)
 		{
 			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID='" +
-				treeViewRegimes.SelectedNode.Text + "'"));
-			// if more than one row found, means that have to warn the user
-			if (trr.Length>1)
+				treeViewRegimes.SelectedNode.Text.Replace("'", "''") + "'"));
+			// if any tier is associated, have to warn the user
+			if (trr.Length>0)
 			{
 				DialogResult userInput = MessageBox.Show(this, "The regime you want to delete has tiers "
 					+ "associated with it, do you still want to delete this regime?", "Regime Pricing", 
@@ -634,20 +634,20 @@ namespace BelneLia.AURegimePricing
 				if(userInput == DialogResult.No)
 					return;
 			}
-			// Links are removed first, then the tier prices whose IDs end in ".regime", then the
-			// regime row itself. Delete marks loaded rows as Deleted so a later save can apply the
-			// removal, and rows still in the Added state are removed outright.
+			// Links are removed first, then the tier prices whose IDs are their tier's ID and
+			// ".regime", then the regime row itself. Delete marks loaded rows as Deleted so a later
+			// save can apply the removal, and rows still in the Added state are removed outright.
 			tblTierPriceRegimeRow[] trDel = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID='" +
-				treeViewRegimes.SelectedNode.Text + "'"));
+				treeViewRegimes.SelectedNode.Text.Replace("'", "''") + "'"));
 			foreach(tblTierPriceRegimeRow tRow in trDel)
 				tRow.Delete();
 
-			tblTierPricesRow[] tprr = (tblTierPricesRow[])(td.tblTierPrices.Select("ID LIKE '*." + treeViewRegimes.SelectedNode.Text + "'"));
+			tblTierPricesRow[] tprr = (tblTierPricesRow[])(td.tblTierPrices.Select("ID = TierID + '." + treeViewRegimes.SelectedNode.Text.Replace("'", "''") + "'"));
 			// remove all mathcing tier associations
 			foreach(tblTierPricesRow tpRow in tprr)
 				tpRow.Delete();
 
-			tblRegimesRow[] trrRows = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + treeViewRegimes.SelectedNode.Text + "'"));
+			tblRegimesRow[] trrRows = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + treeViewRegimes.SelectedNode.Text.Replace("'", "''") + "'"));
 			// GetValue(0) throws if no regime row has the selected node's text.
 			tblRegimesRow trrRego = (tblRegimesRow)trrRows.GetValue(0);
 			trrRego.Delete();

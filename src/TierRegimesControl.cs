@@ -432,7 +432,7 @@ namespace BelneLia.AURegimePricing
 				string sRegimeID = tpRow.ID.Substring(tpRow.ID.IndexOf(".")+1);
 
 				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] oRegimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-					(this.td.tblRegimes.Select("RegimeID = '" + sRegimeID + "'"));
+					(this.td.tblRegimes.Select("RegimeID = '" + sRegimeID.Replace("'", "''") + "'"));
 
 				// Price rows whose regime is missing from tblRegimes are skipped, so a grid row
 				// index can then differ from that row's Precedence - 1.
@@ -519,7 +519,7 @@ namespace BelneLia.AURegimePricing
 			foreach (BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime in oRegimes)
 			{
 				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
-					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + oRegime.RegimeID + "'"));
+					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + oRegime.RegimeID.Replace("'", "''") + "'"));
 				if (othis.Length != 0)
 				{
 					BelneLia.ATUDataManager.TariffData.tblTierPricesRow otThis = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)othis.GetValue(0);
@@ -549,10 +549,10 @@ namespace BelneLia.AURegimePricing
 		{
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow;
 
-			for (int x=0; x<this.dataGridTierPrices.VisibleRowCount; x++) 
+			for (int x=0; x<this.m_dataTable.Rows.Count; x++) 
 			{
 				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] othis
-					= (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + this.dataGridTierPrices[x,0].ToString() 
+					= (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + this.dataGridTierPrices[x,0].ToString().Replace("'", "''") 
 					+ "'"));
 				oTPRow = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)othis.GetValue(0);
 				oTPRow.Precedence = x+1;
@@ -564,15 +564,20 @@ namespace BelneLia.AURegimePricing
 			string sThisRegimeID = oRegime.RegimeID;
 			string sParentRegimeID;
 
-			// The walk follows ParentRegime links until the "none" sentinel and reports false only
-			// when it comes back to the starting regime. A parent ID that is absent from
-			// tblRegimes makes GetValue(0) throw.
+			// The walk follows ParentRegime links until the "none" sentinel or a parent that is no
+			// longer in tblRegimes. It reports false when it comes back to the starting regime, or
+			// takes more steps than there are regimes, when the chain runs into a loop of others.
+			int nSteps = 0;
 			for (sParentRegimeID = oRegime.ParentRegime; sParentRegimeID != "none"; sParentRegimeID = oRegime.ParentRegime)
 			{
 				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-					(this.td.tblRegimes.Select("RegimeID = '" + sParentRegimeID + "'"));
+					(this.td.tblRegimes.Select("RegimeID = '" + sParentRegimeID.Replace("'", "''") + "'"));
+				if (othis.Length == 0)
+				{
+					return true;
+				}
 				oRegime = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)othis.GetValue(0);
-				if (oRegime.RegimeID == sThisRegimeID)
+				if (oRegime.RegimeID == sThisRegimeID || ++nSteps > this.td.tblRegimes.Rows.Count)
 				{
 					return false;
 				}
@@ -662,6 +667,8 @@ namespace BelneLia.AURegimePricing
 			{
 				DataRow drCurrentRegime = GetDatasetRowFromCurrentGridCell();
 				DataRow drPrevRegime = GetDatasetRowFromRowIndex(this.dataGridTierPrices.CurrentRowIndex-1);
+				if (drCurrentRegime == null || drPrevRegime == null)
+					return;
 
 				int nSwapNum = (int)drPrevRegime["Precedence"];
 				drPrevRegime["Precedence"] = drCurrentRegime["Precedence"];
@@ -683,6 +690,8 @@ namespace BelneLia.AURegimePricing
 			{
 				DataRow drCurrentRegime = GetDatasetRowFromCurrentGridCell();
 				DataRow drNextRegime = GetDatasetRowFromRowIndex(this.dataGridTierPrices.CurrentRowIndex+1);
+				if (drCurrentRegime == null || drNextRegime == null)
+					return;
 
 				int nSwapNum = (int)drNextRegime["Precedence"];
 				drNextRegime["Precedence"] = drCurrentRegime["Precedence"];
@@ -712,7 +721,7 @@ namespace BelneLia.AURegimePricing
 				try
 				{
 					DataRow[] drResult = (DataRow[])
-						(this.td.tblTierPrices.Select("ID = '" + sTierRegimeID + "'"));
+						(this.td.tblTierPrices.Select("ID = '" + sTierRegimeID.Replace("'", "''") + "'"));
 					DataRow drRegime = (DataRow)drResult.GetValue(0);
 					return drRegime;
 				} 
@@ -840,7 +849,7 @@ namespace BelneLia.AURegimePricing
 			{
 				this.textBoxGridEdit.Visible = false;
 				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rows = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
-					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[EditCell.RowNumber, 0].ToString() + "'"));
+					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[EditCell.RowNumber, 0].ToString().Replace("'", "''") + "'"));
 				BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)rows.GetValue(0);
 
 				switch(EditCell.ColumnNumber)
@@ -854,6 +863,10 @@ namespace BelneLia.AURegimePricing
 						m_dataTable.Columns[1].ReadOnly = true;
 						break;
 					case 4:
+						// An empty box, or one holding only a separator, is no price: the old one stays.
+						double dPrice;
+						if (!Double.TryParse(this.textBoxGridEdit.Text, out dPrice))
+							break;
 						m_dataTable.Columns[4].ReadOnly = false;
 						dataGridTierPrices[EditCell] = this.textBoxGridEdit.Text;
 						oTPRow.Price = Convert.ToDouble(this.textBoxGridEdit.Text);
@@ -909,9 +922,9 @@ namespace BelneLia.AURegimePricing
 			string sRegimeID = this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString();
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] oTPRRows =
 				(BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
-				(this.td.tblTierPriceRegime.Select("RegimeID='" + sRegimeID + "'"));
+				(this.td.tblTierPriceRegime.Select("RegimeID='" + sRegimeID.Replace("'", "''") + "'"));
 			BelneLia.ATUDataManager.TariffData.tblRegimesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-				(this.td.tblRegimes.Select("RegimeID = '" + sRegimeID + "'"));
+				(this.td.tblRegimes.Select("RegimeID = '" + sRegimeID.Replace("'", "''") + "'"));
 			BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime = 
 				(BelneLia.ATUDataManager.TariffData.tblRegimesRow)othis.GetValue(0);
 			FormTestNewRegimeDef f = new FormTestNewRegimeDef();
@@ -955,7 +968,7 @@ namespace BelneLia.AURegimePricing
 					{
 						oTPRRow.RegimeID = oRegime.RegimeID;
 						BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] tptNew = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
-							(this.td.tblTierPrices.Select("ID = '" + oTPRRow.ID + "'"));
+							(this.td.tblTierPrices.Select("ID = '" + oTPRRow.ID.Replace("'", "''") + "'"));
 						BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPNew = 
 							(BelneLia.ATUDataManager.TariffData.tblTierPricesRow)tptNew.GetValue(0);
 						// The tier part up to and including the first dot is kept and only the
@@ -986,7 +999,7 @@ namespace BelneLia.AURegimePricing
 					this.m_sTierID + "." + f.SelectedRegime, this.m_sTierID, this.m_dataTable.Rows.Count + 1, 0, f.SelectedRegime + " for tier - " + m_sTierID);
 
 				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] regimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-					(this.td.tblRegimes.Select("RegimeID = '" + f.SelectedRegime + "'"));
+					(this.td.tblRegimes.Select("RegimeID = '" + f.SelectedRegime.Replace("'", "''") + "'"));
 				BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)regimes.GetValue(0);
 
 				// Both the price row and the link row are needed. displayGUI reads tblTierPrices,
@@ -994,7 +1007,7 @@ namespace BelneLia.AURegimePricing
 				this.td.tblTierPriceRegime.AddtblTierPriceRegimeRow(this.m_sTierID + "." + f.SelectedRegime, this.m_sTierID, f.SelectedRegime, this.m_sTierID + "." + f.SelectedRegime);
 
 				this.displayGUI();
-				dataGridTierPrices.CurrentRowIndex = this.dataGridTierPrices.VisibleRowCount - 1;
+				dataGridTierPrices.CurrentRowIndex = this.m_dataTable.Rows.Count - 1;
 				if (eventSrc != null) 
 				{
 					eventSrc.FireMessageEvent("Tier - " + m_sTierID + " added to regime - " + f.SelectedRegime,
@@ -1038,7 +1051,7 @@ namespace BelneLia.AURegimePricing
 				this.td.tblTierPriceRegime.AddtblTierPriceRegimeRow(this.m_sTierID + "." + sNewName, this.m_sTierID, sNewName, this.m_sTierID + "." + oRegime.RegimeID);
 
 				this.displayGUI();
-				dataGridTierPrices.CurrentRowIndex = this.dataGridTierPrices.VisibleRowCount - 1;
+				dataGridTierPrices.CurrentRowIndex = this.m_dataTable.Rows.Count - 1;
 				if (eventSrc != null) 
 				{
 					eventSrc.FireMessageEvent("Regime - " + oRegime.RegimeID + " was created and had the tier - " + m_sTierID + " associated with it.",
@@ -1055,11 +1068,11 @@ namespace BelneLia.AURegimePricing
 		{
 			if (this.dataGridTierPrices.VisibleRowCount == 0) return;
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] rows = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
-				(this.td.tblTierPriceRegime.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblTierPriceRegime.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow oTPR = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow)rows.GetValue(0);
 			oTPR.Delete();
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rows2 = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
-				(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTP = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)rows2.GetValue(0);
 			oTP.Delete();
 			if (eventSrc != null) 
@@ -1079,7 +1092,7 @@ namespace BelneLia.AURegimePricing
 		{
 			if (this.dataGridTierPrices.VisibleRowCount == 0) return;
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] rows = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
-				(this.td.tblTierPriceRegime.Select("RegimeID='" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblTierPriceRegime.Select("RegimeID='" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			if(rows.Length > 1)
 			{
 				if (MessageBox.Show(this,"The regime you want to delete has other tiers associated with it, do you still want to delete this regime?", "Regime Pricing", MessageBoxButtons.YesNo) 
@@ -1089,7 +1102,7 @@ namespace BelneLia.AURegimePricing
 				}
 			}
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] rowsTPR = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
-				(this.td.tblTierPriceRegime.Select("RegimeID='" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblTierPriceRegime.Select("RegimeID='" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			// Link rows are deleted for all tiers before the price rows and the regime row. The
 			// prompt above appears only when more than one tier is linked.
 			foreach(BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow foo in rowsTPR)
@@ -1097,13 +1110,13 @@ namespace BelneLia.AURegimePricing
 				foo.Delete();
 			}
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rowsTP = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
-				(this.td.tblTierPrices.Select("ID LIKE '*." + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblTierPrices.Select("ID = TierID + '." + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			foreach(BelneLia.ATUDataManager.TariffData.tblTierPricesRow foo2 in rowsTP)
 			{
 				foo2.Delete();
 			}
 			BelneLia.ATUDataManager.TariffData.tblRegimesRow[] rRows = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-				(this.td.tblRegimes.Select("RegimeID = '" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString() + "'"));
+				(this.td.tblRegimes.Select("RegimeID = '" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			BelneLia.ATUDataManager.TariffData.tblRegimesRow oR = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)rRows.GetValue(0);
 			oR.Delete();
 

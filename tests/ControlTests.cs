@@ -30,15 +30,17 @@ namespace BelneLia.AURegimePricing.Tests
 		}
 
 		/// <summary>
-		/// Answers the next regime dialog: a new RegimeID, then OK or Cancel.
+		/// Answers the next regime dialog: a new RegimeID, then OK or Cancel, then fAfter.
 		/// </summary>
-		private static void AnswerRegimeDialog(string sRegimeID, string sButton)
+		private static void AnswerRegimeDialog(string sRegimeID, string sButton, Action fAfter = null)
 		{
 			Ui.OnDialog<FormTestNewRegimeDef>(oForm =>
 			{
 				RegimeDefinition oDefinition = Ui.Get<RegimeDefinition>(oForm, "regimeDefinition");
 				Ui.Get<TextBox>(oDefinition, "textBoxRegimeID").Text = sRegimeID;
 				Ui.Click(oDefinition, sButton);
+				if (fAfter != null)
+					fAfter();
 			});
 		}
 
@@ -62,6 +64,7 @@ namespace BelneLia.AURegimePricing.Tests
 			oTree.SelectedNode = Node(Node(oTree.Nodes, "Peak").Nodes, "T2");
 			Ui.Click(oView, "menuItemRemove");
 			oTree.SelectedNode = Node(oTree.Nodes, "Outage");
+			Ui.OnDialog<Form>(oBox => oBox.DialogResult = DialogResult.Yes);
 			Ui.Click(oView, "menuItemDelete");
 			Assert.Equal(new[] { "T1", "T3" }, Node(oTree.Nodes, "Peak").Nodes.Cast<TreeNode>().Select(oNode => oNode.Text).OrderBy(s => s));
 			Assert.Equal(6, oTree.Nodes.Count);
@@ -87,7 +90,7 @@ namespace BelneLia.AURegimePricing.Tests
 			TreeView oTree = Ui.Get<TreeView>(oView, "treeViewRegimes");
 
 			oTree.SelectedNode = Node(oTree.Nodes, "Christmas");
-			AnswerRegimeDialog("Xmas", "buttonOK");
+			AnswerRegimeDialog("Santa's", "buttonOK");
 			Ui.Click(oView, "menuItemEdit");
 			string[] aOffered = null;
 			// A popup with nothing selected, then one on a regime: Associate is offered again.
@@ -116,8 +119,8 @@ namespace BelneLia.AURegimePricing.Tests
 			// T1 already has OffPeak, so only T2 and T3 are offered.
 			Assert.Equal(new[] { "T2", "T3" }, aOffered);
 			TariffData oSaved = m_oDatabase.Load();
-			Assert.Equal("Xmas", ((TariffData.tblTierPriceRegimeRow)oSaved.tblTierPriceRegime.Select("ID='T1.Xmas'")[0]).RegimeID);
-			Assert.Single(oSaved.tblTierPrices.Select("ID='T1.Xmas'"));
+			Assert.Equal("Santa's", ((TariffData.tblTierPriceRegimeRow)oSaved.tblTierPriceRegime.Select("ID='T1.Santa''s'")[0]).RegimeID);
+			Assert.Single(oSaved.tblTierPrices.Select("ID='T1.Santa''s'"));
 			Assert.Single(oSaved.tblTierPriceRegime.Select("ID='T3.OffPeak' AND RegimeID='OffPeak'"));
 			Assert.Single(oSaved.tblTierPrices.Select("ID='T3.OffPeak'"));
 			Assert.Single(oSaved.tblRegimes.Select("RegimeID='Shoulder'"));
@@ -165,6 +168,11 @@ namespace BelneLia.AURegimePricing.Tests
 			Assert.False(fTaken('x'));
 			Assert.False(fTaken(cSeparator));
 			Assert.True(fTaken('7'));
+			fTaken('\t');
+			Assert.Equal(new[] { "20", "5", "8", "12.5" }, Grid(oGrid, 4));
+			// A Price box left empty keeps the price.
+			oGrid.CurrentCell = new DataGridCell(3, 4);
+			oBox.Text = "";
 			fTaken('\t');
 			Assert.Equal(new[] { "20", "5", "8", "12.5" }, Grid(oGrid, 4));
 			oGrid.CurrentCell = new DataGridCell(3, 1);
@@ -215,11 +223,24 @@ namespace BelneLia.AURegimePricing.Tests
 			Ui.Click(oControl, "menuItemCreate");
 			Assert.Equal(new[] { "Peak", "OffPeak", "Shoulder" }, Grid(oGrid, 0));
 			oGrid.CurrentRowIndex = 2;
-			AnswerRegimeDialog("Evening", "buttonOK");
+			AnswerRegimeDialog("Eve's", "buttonOK");
 			Ui.Click(oControl, "menuItemEdit");
+			// A parent whose own parent is gone stays; one whose parents run in a loop is dropped.
+			TariffData oData = Ui.Get<TariffData>(oControl, "td");
+			Func<string, TariffData.tblRegimesRow> fRegime = sID => (TariffData.tblRegimesRow)oData.tblRegimes.Select("RegimeID='" + sID + "'")[0];
+			fRegime("Eve''s").ParentRegime = "Weekend";
+			fRegime("Weekend").ParentRegime = "Gone";
+			AnswerRegimeDialog("Eve's", "buttonOK");
+			Ui.Click(oControl, "menuItemEdit");
+			Assert.Equal("Weekend", fRegime("Eve''s").ParentRegime);
+			fRegime("Christmas").ParentRegime = "Weekend";
+			fRegime("Weekend").ParentRegime = "Christmas";
+			AnswerRegimeDialog("Eve's", "buttonOK", () => Ui.OnDialog<Form>(oBox => oBox.Close()));
+			Ui.Click(oControl, "menuItemEdit");
+			Assert.Equal("none", fRegime("Eve''s").ParentRegime);
 			oGrid.CurrentRowIndex = 0;
 			Ui.Click(oControl, "menuItemRemove");
-			Assert.Equal(new[] { "OffPeak", "Evening" }, Grid(oGrid, 0));
+			Assert.Equal(new[] { "OffPeak", "Eve's" }, Grid(oGrid, 0));
 			oGrid.CurrentRowIndex = 1;
 			Ui.Click(oControl, "menuItemDelete");
 			Assert.Equal(new[] { "OffPeak" }, Grid(oGrid, 0));
@@ -230,7 +251,7 @@ namespace BelneLia.AURegimePricing.Tests
 			Assert.Equal("T3.OffPeak", aPrices.Single().ID);
 			Assert.Equal(1, aPrices.Single().Precedence);
 			Assert.Single(oSaved.tblTierPriceRegime.Select("TierID='T3'"));
-			Assert.Empty(oSaved.tblRegimes.Select("RegimeID IN ('Shoulder', 'Evening')"));
+			Assert.Empty(oSaved.tblRegimes.Select("RegimeID IN ('Shoulder', 'Eve''s')"));
 		}
 
 		[Fact]

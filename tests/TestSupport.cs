@@ -83,7 +83,8 @@ namespace BelneLia.AURegimePricing.Tests
 		}
 
 		/// <summary>
-		/// Runs fAnswer on the next dialog of type T once it shows; the timer ticks inside its modal loop.
+		/// Runs fAnswer on the next modal dialog of type T once it shows (a message box is a Form); the
+		/// timer ticks inside its modal loop.
 		/// </summary>
 		public static void OnDialog<T>(Action<T> fAnswer) where T : Form
 		{
@@ -93,7 +94,7 @@ namespace BelneLia.AURegimePricing.Tests
 			{
 				foreach (Form oForm in Application.OpenForms)
 				{
-					if (oForm is T && oForm.Visible)
+					if (oForm is T && oForm.Visible && oForm.Modal)
 					{
 						oTimer.Dispose();
 						fAnswer((T)oForm);
