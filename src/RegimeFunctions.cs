@@ -58,8 +58,8 @@ namespace BelneLia.AURegimePricing
 	  private SqlDataAdapter oTierAdpt;
 	  private SqlDataAdapter oRegimeAdpt;
 	  private SqlDataAdapter oRegimePriceAdpt;
-	  private SqlDataAdapter oTierPrice;
-	  private SqlDataAdapter oPeakReset;
+	  private SqlDataAdapter oTierPriceAdpt;
+	  private SqlDataAdapter oPeakResetAdpt;
 	  private SqlCommandBuilder oContractCMDBuilder;
 
 		/// <summary>
@@ -174,9 +174,9 @@ namespace BelneLia.AURegimePricing
 			{
 				m_dbCon.Open();
 			}
-			catch (ApplicationException oExceptoion)
+			catch (ApplicationException oException)
 			{
-				System.Console.WriteLine(oExceptoion.Message);
+				System.Console.WriteLine(oException.Message);
 			}
 			finally
 			{
@@ -215,7 +215,7 @@ namespace BelneLia.AURegimePricing
 			{
 				//Modify the tariff manager class with the data from the regimes tree
 				DataManager oDataManager = DataManager.GetDataManager();
-				oDataManager.SetTariffData(m_TariffData, oRegimeAdpt, oRegimePriceAdpt, oTierPrice, oPeakReset);
+				oDataManager.SetTariffData(m_TariffData, oRegimeAdpt, oRegimePriceAdpt, oTierPriceAdpt, oPeakResetAdpt);
 				oDataManager.SaveTariffDataRegimesTable();
 				oDataManager.SaveTariffDataTierPriceRegimeTable();
 		    oDataManager.SaveTariffDataTierPricesTable();
@@ -456,9 +456,9 @@ namespace BelneLia.AURegimePricing
 				// Each entry holds rate × hours, so the sum is the total cost over the span.
 				double unweightedPrice = 0.0;
 
-				foreach(PeriodPrice oTheseNow in sortedPeriodsList.Values)
+				foreach(PeriodPrice oPeriod in sortedPeriodsList.Values)
 				{
-					unweightedPrice += oTheseNow.price;
+					unweightedPrice += oPeriod.price;
 				}
 
 				// Cost divided by total hours gives a time-weighted average rate. For example, 2h
@@ -608,13 +608,13 @@ namespace BelneLia.AURegimePricing
 	  /// </summary>
 	  public virtual DateTime getPeakResetTime( string sContractID )
 	  {
-      TariffData.tblPeakResetRow[] PeakRow = (TariffData.tblPeakResetRow[])m_TariffData.tblPeakReset.Select("ContractID='" + sContractID + "'");
-      if( PeakRow.Length != 1 )
+      TariffData.tblPeakResetRow[] PeakRows = (TariffData.tblPeakResetRow[])m_TariffData.tblPeakReset.Select("ContractID='" + sContractID + "'");
+      if( PeakRows.Length != 1 )
 			{
         throw new Exception( "No peak reset information defined for contract " + sContractID );
 			}
 
-      TariffData.tblPeakResetRow oPeakRow = (TariffData.tblPeakResetRow)PeakRow.GetValue(0);
+      TariffData.tblPeakResetRow oPeakRow = (TariffData.tblPeakResetRow)PeakRows.GetValue(0);
       // This is today's date with the configured reset time of day, the base for the daily and
       // weekly patterns.
       DateTime newDateTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, oPeakRow.ResetDate.Hour, oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
@@ -711,12 +711,12 @@ namespace BelneLia.AURegimePricing
             WeekBinarySeq = WeekBinarySeq.Insert(0,"0");
 
           //Calculate the start time based on the day of week occurance set in the regime
-          bool stillSearching = false;
+          bool boolFound = false;
 
           // Starts a day back so that today is tested first; a set day whose reset time has passed
           // does not count. At least one bit must be set, or the loop never ends.
           newDateTime = newDateTime.AddDays(-1);
-          while(stillSearching == false)
+          while(boolFound == false)
           {
             newDateTime = newDateTime.AddDays(1);
             switch(newDateTime.DayOfWeek)
@@ -724,46 +724,46 @@ namespace BelneLia.AURegimePricing
               //Monday
               case DayOfWeek.Monday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[6].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Tuesday
               case DayOfWeek.Tuesday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[5].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Wednesday
               case DayOfWeek.Wednesday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[4].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Thursday
               case DayOfWeek.Thursday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[3].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Friday
               case DayOfWeek.Friday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[2].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Saturday
               case DayOfWeek.Saturday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[1].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
 
               //Sunday
               case DayOfWeek.Sunday:
                 if (Convert.ToBoolean(Convert.ToInt32(WeekBinarySeq[0].ToString())))
-                  stillSearching = true;
+                  boolFound = true;
                 break;
             }
-            stillSearching = stillSearching && DateTime.Compare(DateTime.Now, newDateTime) <= 0;
+            boolFound = boolFound && DateTime.Compare(DateTime.Now, newDateTime) <= 0;
           }
 
           return newDateTime;
@@ -837,10 +837,10 @@ namespace BelneLia.AURegimePricing
       string sRegistryKeyProductVersion = @"Software\Belnelia\Aspen Utilities\38.0\Databases";
       RegistryKey oRegistryKey;
 
-	    oRegistryKey  = Registry.CurrentUser.OpenSubKey(@sRegistryKeyProductVersion);
+	    oRegistryKey  = Registry.CurrentUser.OpenSubKey(sRegistryKeyProductVersion);
 	    if (oRegistryKey == null)
 	    {
-	      oRegistryKey = Registry.LocalMachine.OpenSubKey(@sRegistryKeyProductVersion);
+	      oRegistryKey = Registry.LocalMachine.OpenSubKey(sRegistryKeyProductVersion);
 	    }
 	    if (oRegistryKey == null)
 	    {
@@ -866,8 +866,8 @@ namespace BelneLia.AURegimePricing
 		  oTierAdpt = new SqlDataAdapter("SELECT * FROM Tiers", m_dbCon);
 		  oRegimeAdpt = new SqlDataAdapter("SELECT * FROM tblRegimes", m_dbCon);
 		  oRegimePriceAdpt = new SqlDataAdapter("SELECT * FROM tblTierPriceRegime", m_dbCon);
-		  oTierPrice = new SqlDataAdapter("SELECT * FROM tblTierPrices", m_dbCon);
-		  oPeakReset = new SqlDataAdapter("SELECT * FROM tblPeakReset", m_dbCon);
+		  oTierPriceAdpt = new SqlDataAdapter("SELECT * FROM tblTierPrices", m_dbCon);
+		  oPeakResetAdpt = new SqlDataAdapter("SELECT * FROM tblPeakReset", m_dbCon);
 
 		  // The command builder is attached only to the contracts adapter. The other adapters get
 		  // their commands explicitly below.
@@ -879,9 +879,9 @@ namespace BelneLia.AURegimePricing
 		    oContractAdpt.Fill(oDataSet, "tblContracts");
 			oTierAdpt.Fill(oDataSet, "Tiers");
 			oRegimeAdpt.Fill(oDataSet,"tblRegimes");
-			oTierPrice.Fill(oDataSet,"tblTierPrices");
+			oTierPriceAdpt.Fill(oDataSet,"tblTierPrices");
 			oRegimePriceAdpt.Fill(oDataSet,"tblTierPriceRegime");
-            oPeakReset.Fill(oDataSet, "tblPeakReset");
+            oPeakResetAdpt.Fill(oDataSet, "tblPeakReset");
 	      }
 		  catch (Exception oException)
 		  {
@@ -953,46 +953,46 @@ namespace BelneLia.AURegimePricing
       oRegimePriceAdpt.DeleteCommand.Parameters.Add("@ID", SqlDbType.VarChar) .SourceColumn = "ID";
       oRegimePriceAdpt.DeleteCommand.Parameters["@ID"].SourceVersion = DataRowVersion.Original;
 
-      oTierPrice.InsertCommand = new SqlCommand( "INSERT INTO tblTierPrices (ID, TierID, Precedence, Price, Legend) VALUES(?,?,?,?,?)", m_dbCon);
-      oTierPrice.InsertCommand.Parameters.Add("@ID", SqlDbType.VarChar) .SourceColumn = "ID";
-      oTierPrice.InsertCommand.Parameters.Add("@TierID", SqlDbType.VarChar) .SourceColumn = "TierID";
-      oTierPrice.InsertCommand.Parameters.Add("@Precedence", SqlDbType.Int) .SourceColumn = "Precedence";
-      oTierPrice.InsertCommand.Parameters.Add("@Price", SqlDbType.Float) .SourceColumn = "Price";
-      oTierPrice.InsertCommand.Parameters.Add("@Legend", SqlDbType.VarChar) .SourceColumn = "Legend";
+      oTierPriceAdpt.InsertCommand = new SqlCommand( "INSERT INTO tblTierPrices (ID, TierID, Precedence, Price, Legend) VALUES(?,?,?,?,?)", m_dbCon);
+      oTierPriceAdpt.InsertCommand.Parameters.Add("@ID", SqlDbType.VarChar) .SourceColumn = "ID";
+      oTierPriceAdpt.InsertCommand.Parameters.Add("@TierID", SqlDbType.VarChar) .SourceColumn = "TierID";
+      oTierPriceAdpt.InsertCommand.Parameters.Add("@Precedence", SqlDbType.Int) .SourceColumn = "Precedence";
+      oTierPriceAdpt.InsertCommand.Parameters.Add("@Price", SqlDbType.Float) .SourceColumn = "Price";
+      oTierPriceAdpt.InsertCommand.Parameters.Add("@Legend", SqlDbType.VarChar) .SourceColumn = "Legend";
 
-      oTierPrice.UpdateCommand = new SqlCommand( "UPDATE tblTierPrices SET ID = ?, Legend = ?, Price = ?, Precedence = ? WHERE ID = ?", m_dbCon);
-      oTierPrice.UpdateCommand.Parameters.Add("@ID", SqlDbType.VarChar).SourceColumn = "ID";
-      oTierPrice.UpdateCommand.Parameters.Add("@Legend", SqlDbType.VarChar).SourceColumn = "Legend";
-      oTierPrice.UpdateCommand.Parameters.Add("@Price", SqlDbType.Float).SourceColumn = "Price";
-      oTierPrice.UpdateCommand.Parameters.Add("@Precedence", SqlDbType.Int).SourceColumn = "Precedence";
-      oTierPrice.UpdateCommand.Parameters.Add("@OriginalID", SqlDbType.VarChar).SourceVersion = DataRowVersion.Original;
-      oTierPrice.UpdateCommand.Parameters["@OriginalID"].SourceColumn = "ID";
+      oTierPriceAdpt.UpdateCommand = new SqlCommand( "UPDATE tblTierPrices SET ID = ?, Legend = ?, Price = ?, Precedence = ? WHERE ID = ?", m_dbCon);
+      oTierPriceAdpt.UpdateCommand.Parameters.Add("@ID", SqlDbType.VarChar).SourceColumn = "ID";
+      oTierPriceAdpt.UpdateCommand.Parameters.Add("@Legend", SqlDbType.VarChar).SourceColumn = "Legend";
+      oTierPriceAdpt.UpdateCommand.Parameters.Add("@Price", SqlDbType.Float).SourceColumn = "Price";
+      oTierPriceAdpt.UpdateCommand.Parameters.Add("@Precedence", SqlDbType.Int).SourceColumn = "Precedence";
+      oTierPriceAdpt.UpdateCommand.Parameters.Add("@OriginalID", SqlDbType.VarChar).SourceVersion = DataRowVersion.Original;
+      oTierPriceAdpt.UpdateCommand.Parameters["@OriginalID"].SourceColumn = "ID";
 
-      oTierPrice.DeleteCommand = new SqlCommand( "DELETE * FROM tblTierPrices WHERE ID=?", m_dbCon);
-      oTierPrice.DeleteCommand.Parameters.Add("@ID@", SqlDbType.VarChar).SourceVersion = DataRowVersion.Original;
-      oTierPrice.DeleteCommand.Parameters["@ID@"].SourceColumn = "ID";
+      oTierPriceAdpt.DeleteCommand = new SqlCommand( "DELETE * FROM tblTierPrices WHERE ID=?", m_dbCon);
+      oTierPriceAdpt.DeleteCommand.Parameters.Add("@ID", SqlDbType.VarChar).SourceVersion = DataRowVersion.Original;
+      oTierPriceAdpt.DeleteCommand.Parameters["@ID"].SourceColumn = "ID";
 
-      oPeakReset.InsertCommand = new SqlCommand( "INSERT INTO tblPeakReset (ContractID, ResetDate, RecurrencePattern, NumericDay, YearlyDay, YearlyOccurs) VALUES(?,?,?,?,?,?)", m_dbCon);
-      oPeakReset.InsertCommand.Parameters.Add("@ContractID", SqlDbType.VarChar) .SourceColumn = "ContractID";
-      oPeakReset.InsertCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime) .SourceColumn = "ResetDate";
-      oPeakReset.InsertCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int) .SourceColumn = "RecurrencePattern";
-      oPeakReset.InsertCommand.Parameters.Add("@NumericDay", SqlDbType.Int) .SourceColumn = "NumericDay";
-      oPeakReset.InsertCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
-      oPeakReset.InsertCommand.Parameters.Add("@YearlyOccurs", SqlDbType.VarChar) .SourceColumn = "YearlyOccurs";
+      oPeakResetAdpt.InsertCommand = new SqlCommand( "INSERT INTO tblPeakReset (ContractID, ResetDate, RecurrencePattern, NumericDay, YearlyDay, YearlyOccurs) VALUES(?,?,?,?,?,?)", m_dbCon);
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@ContractID", SqlDbType.VarChar) .SourceColumn = "ContractID";
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime) .SourceColumn = "ResetDate";
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int) .SourceColumn = "RecurrencePattern";
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@NumericDay", SqlDbType.Int) .SourceColumn = "NumericDay";
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
+      oPeakResetAdpt.InsertCommand.Parameters.Add("@YearlyOccurs", SqlDbType.VarChar) .SourceColumn = "YearlyOccurs";
 
-      oPeakReset.UpdateCommand = new SqlCommand("UPDATE tblPeakReset SET ContractID=?, ResetDate=?, RecurrencePattern=?, NumericDay=?, YearlyDay=?, YearlyOccurs=? WHERE ContractID=?", m_dbCon);
-      oPeakReset.UpdateCommand.Parameters.Add("@ContractID", SqlDbType.VarChar).SourceColumn = "ContractID";
-      oPeakReset.UpdateCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime).SourceColumn = "ResetDate";
-      oPeakReset.UpdateCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int).SourceColumn = "RecurrencePattern";
-      oPeakReset.UpdateCommand.Parameters.Add("@NumericDay", SqlDbType.Int).SourceColumn = "NumericDay";
-      oPeakReset.UpdateCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
-      oPeakReset.UpdateCommand.Parameters.Add("@YearlyOccurs", SqlDbType.VarChar) .SourceColumn = "YearlyOccurs";
-      oPeakReset.UpdateCommand.Parameters.Add("@OriginalContractID", SqlDbType.VarChar) .SourceVersion = DataRowVersion.Original;
-      oPeakReset.UpdateCommand.Parameters["@OriginalContractID"].SourceColumn = "ContractID";
+      oPeakResetAdpt.UpdateCommand = new SqlCommand("UPDATE tblPeakReset SET ContractID=?, ResetDate=?, RecurrencePattern=?, NumericDay=?, YearlyDay=?, YearlyOccurs=? WHERE ContractID=?", m_dbCon);
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@ContractID", SqlDbType.VarChar).SourceColumn = "ContractID";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@ResetDate", SqlDbType.DateTime).SourceColumn = "ResetDate";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@RecurrencePattern", SqlDbType.Int).SourceColumn = "RecurrencePattern";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@NumericDay", SqlDbType.Int).SourceColumn = "NumericDay";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@YearlyDay", SqlDbType.VarChar) .SourceColumn = "YearlyDay";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@YearlyOccurs", SqlDbType.VarChar) .SourceColumn = "YearlyOccurs";
+      oPeakResetAdpt.UpdateCommand.Parameters.Add("@OriginalContractID", SqlDbType.VarChar) .SourceVersion = DataRowVersion.Original;
+      oPeakResetAdpt.UpdateCommand.Parameters["@OriginalContractID"].SourceColumn = "ContractID";
 
-      oPeakReset.DeleteCommand = new SqlCommand( "DELETE * FROM tblPeakReset WHERE ContractID=?", m_dbCon);
-      oPeakReset.DeleteCommand.Parameters.Add("ContractID", SqlDbType.VarChar) .SourceVersion = DataRowVersion.Original;
-      oPeakReset.DeleteCommand.Parameters["ContractID"].SourceColumn = "ContractID";
+      oPeakResetAdpt.DeleteCommand = new SqlCommand( "DELETE * FROM tblPeakReset WHERE ContractID=?", m_dbCon);
+      oPeakResetAdpt.DeleteCommand.Parameters.Add("ContractID", SqlDbType.VarChar) .SourceVersion = DataRowVersion.Original;
+      oPeakResetAdpt.DeleteCommand.Parameters["ContractID"].SourceColumn = "ContractID";
 	  }
 
 		#region Calculating Regimes
@@ -1012,8 +1012,8 @@ namespace BelneLia.AURegimePricing
 					// at dt.
 					DateTime startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 		  
-					TimeSpan ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					TimeSpan oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 		  
 					TimeSpan timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					DateTime endDateTime = startDateTime.Add(timeDif);
@@ -1022,8 +1022,8 @@ namespace BelneLia.AURegimePricing
           // at the only occurrence that can contain dt.
           while (DateTime.Compare(dt, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 		  
 					DateTime periodChecker = startDateTime;
@@ -1037,8 +1037,8 @@ namespace BelneLia.AURegimePricing
 						}
 						else
 						{
-							startDateTime = startDateTime.Add(ticksToSubtract);
-							endDateTime = endDateTime.Add(ticksToSubtract);
+							startDateTime = startDateTime.Add(oneDay);
+							endDateTime = endDateTime.Add(oneDay);
 							periodChecker = startDateTime;
 						}
 					}
@@ -1050,16 +1050,16 @@ namespace BelneLia.AURegimePricing
 					//Calculate the start time based on the day of week occurance set in the regime
 					startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 		  
-					ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 		  
 					timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					endDateTime = startDateTime.Add(timeDif);
 
           while (DateTime.Compare(dt, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 		  
 					periodChecker = startDateTime;
@@ -1076,15 +1076,15 @@ namespace BelneLia.AURegimePricing
 							}
 							else
 							{
-								startDateTime = startDateTime.Add(ticksToSubtract);
-								endDateTime = endDateTime.Add(ticksToSubtract);
+								startDateTime = startDateTime.Add(oneDay);
+								endDateTime = endDateTime.Add(oneDay);
 								periodChecker = startDateTime;
 							}
 						}
 						else //Is a weekend day
 						{
-							startDateTime = startDateTime.Add(ticksToSubtract);
-							endDateTime = endDateTime.Add(ticksToSubtract);
+							startDateTime = startDateTime.Add(oneDay);
+							endDateTime = endDateTime.Add(oneDay);
 							periodChecker = startDateTime;
 						}
 					}
@@ -1096,16 +1096,16 @@ namespace BelneLia.AURegimePricing
 					//Calculate the start time based on the day of week occurance set in the regime
 					startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 		  
-					ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 		  
 					timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					endDateTime = startDateTime.Add(timeDif);
 
           while (DateTime.Compare(dt, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 		  
 					periodChecker = startDateTime;
@@ -1122,15 +1122,15 @@ namespace BelneLia.AURegimePricing
 							}
 							else
 							{
-								startDateTime = startDateTime.Add(ticksToSubtract);
-								endDateTime = endDateTime.Add(ticksToSubtract);
+								startDateTime = startDateTime.Add(oneDay);
+								endDateTime = endDateTime.Add(oneDay);
 								periodChecker = startDateTime;
 							}
 						}
 						else //Is a weekday
 						{
-							startDateTime = startDateTime.Add(ticksToSubtract);
-							endDateTime = endDateTime.Add(ticksToSubtract);
+							startDateTime = startDateTime.Add(oneDay);
+							endDateTime = endDateTime.Add(oneDay);
 							periodChecker = startDateTime;
 						}
 					}
@@ -1156,16 +1156,16 @@ namespace BelneLia.AURegimePricing
 			//Calculate the start time based on the day of week occurance set in the regime
             DateTime startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute, oRegimeRow.StartDateTime.Second);
 			
-			TimeSpan ticksToSubtract = new TimeSpan(24,0,0);
-			startDateTime = startDateTime.Subtract(ticksToSubtract);
+			TimeSpan oneDay = new TimeSpan(24,0,0);
+			startDateTime = startDateTime.Subtract(oneDay);
 			
 			TimeSpan timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
             DateTime endDateTime = startDateTime.Add(timeDif);
 
             while (DateTime.Compare(dt, endDateTime) >= 0)
             {
-                startDateTime = startDateTime.Add(ticksToSubtract);
-                endDateTime = endDateTime.Add(ticksToSubtract);
+                startDateTime = startDateTime.Add(oneDay);
+                endDateTime = endDateTime.Add(oneDay);
             }
 			
             DateTime periodChecker = startDateTime;
@@ -1227,15 +1227,15 @@ namespace BelneLia.AURegimePricing
                     }
                     else
                     {
-                        startDateTime = startDateTime.Add(ticksToSubtract);
-                        endDateTime = endDateTime.Add(ticksToSubtract);
+                        startDateTime = startDateTime.Add(oneDay);
+                        endDateTime = endDateTime.Add(oneDay);
                         periodChecker = startDateTime;
                     }
                 }
                 else //Is not a valid day
                 {
-                    startDateTime = startDateTime.Add(ticksToSubtract);
-                    endDateTime = endDateTime.Add(ticksToSubtract);
+                    startDateTime = startDateTime.Add(oneDay);
+                    endDateTime = endDateTime.Add(oneDay);
                     periodChecker = startDateTime;
                 }
             }
@@ -1959,16 +1959,16 @@ namespace BelneLia.AURegimePricing
 					//Calculate the start time based on the day of week occurance set in the regime
 					DateTime startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 
-					TimeSpan ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					TimeSpan oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 					TimeSpan timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					DateTime endDateTime = startDateTime.Add(timeDif);
 
           // Skips occurrences that end at or before startTime.
           while (DateTime.Compare(startTime, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 					while(DateTime.Compare(periodChecker, endTime) < 0)
 					{
@@ -2002,8 +2002,8 @@ namespace BelneLia.AURegimePricing
 								{
 									subPeriodsArray.Add(oPeriodPrice);
 								}
-								startDateTime = startDateTime.Add(ticksToSubtract);
-								endDateTime = endDateTime.Add(ticksToSubtract);
+								startDateTime = startDateTime.Add(oneDay);
+								endDateTime = endDateTime.Add(oneDay);
 								periodChecker = startDateTime;
 							}
 						}
@@ -2020,15 +2020,15 @@ namespace BelneLia.AURegimePricing
 					//Calculate the start time based on the day of week occurance set in the regime
 					startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 
-					ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 					timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					endDateTime = startDateTime.Add(timeDif);
 
           while (DateTime.Compare(startTime, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 			    while(DateTime.Compare(periodChecker, endTime) < 0)
 			    {
@@ -2056,8 +2056,8 @@ namespace BelneLia.AURegimePricing
 			            {
 			              subPeriodsArray.Add(oPeriodPrice);
 			            }
-			            startDateTime = startDateTime.Add(ticksToSubtract);
-			            endDateTime = endDateTime.Add(ticksToSubtract);
+			            startDateTime = startDateTime.Add(oneDay);
+			            endDateTime = endDateTime.Add(oneDay);
 			            periodChecker = startDateTime;
 			          }
 			        }
@@ -2068,8 +2068,8 @@ namespace BelneLia.AURegimePricing
 			      }
 			      else //is weekend day
 			      {
-			        startDateTime = startDateTime.Add(ticksToSubtract);
-			        endDateTime = endDateTime.Add(ticksToSubtract);
+			        startDateTime = startDateTime.Add(oneDay);
+			        endDateTime = endDateTime.Add(oneDay);
 			        periodChecker = startDateTime;
 			      }
 			    }
@@ -2081,15 +2081,15 @@ namespace BelneLia.AURegimePricing
 					//Calculate the start time based on the day of week occurance set in the regime
 					startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 
-					ticksToSubtract = new TimeSpan(24, 0, 0);
-					startDateTime = startDateTime.Subtract(ticksToSubtract);
+					oneDay = new TimeSpan(24, 0, 0);
+					startDateTime = startDateTime.Subtract(oneDay);
 					timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 					endDateTime = startDateTime.Add(timeDif);
           
           while (DateTime.Compare(startTime, endDateTime) >= 0)
 					{
-						startDateTime = startDateTime.Add(ticksToSubtract);
-						endDateTime = endDateTime.Add(ticksToSubtract);
+						startDateTime = startDateTime.Add(oneDay);
+						endDateTime = endDateTime.Add(oneDay);
 					}
 
 			    while(DateTime.Compare(periodChecker, endTime) < 0)
@@ -2116,8 +2116,8 @@ namespace BelneLia.AURegimePricing
 			            {
 			              subPeriodsArray.Add(oPeriodPrice);
 			            }
-			            startDateTime = startDateTime.Add(ticksToSubtract);
-			            endDateTime = endDateTime.Add(ticksToSubtract);
+			            startDateTime = startDateTime.Add(oneDay);
+			            endDateTime = endDateTime.Add(oneDay);
 			            periodChecker = startDateTime;
 			          }
 			        }
@@ -2128,8 +2128,8 @@ namespace BelneLia.AURegimePricing
 			      }
 			      else //Is a weekday
 			      {
-			        startDateTime = startDateTime.Add(ticksToSubtract);
-			        endDateTime = endDateTime.Add(ticksToSubtract);
+			        startDateTime = startDateTime.Add(oneDay);
+			        endDateTime = endDateTime.Add(oneDay);
 			        periodChecker = startDateTime;
 			      }
 			    }
@@ -2154,16 +2154,16 @@ namespace BelneLia.AURegimePricing
 		  DateTime periodChecker = startTime;
 		  DateTime startDateTime = new DateTime(oRegimeRow.RangeStart.Year, oRegimeRow.RangeStart.Month, oRegimeRow.RangeStart.Day, oRegimeRow.StartDateTime.Hour, oRegimeRow.StartDateTime.Minute,oRegimeRow.StartDateTime.Second);
 
-			TimeSpan ticksToSubtract = new TimeSpan(24,0,0);
-			startDateTime = startDateTime.Subtract(ticksToSubtract);
+			TimeSpan oneDay = new TimeSpan(24,0,0);
+			startDateTime = startDateTime.Subtract(oneDay);
 			
 			TimeSpan timeDif = oRegimeRow.EndDateTime.Subtract(oRegimeRow.StartDateTime);
 		  DateTime endDateTime = startDateTime.Add(timeDif);
 		  
 			  while(DateTime.Compare(startTime, endDateTime) >= 0)
 			  {
-			    startDateTime = startDateTime.Add(ticksToSubtract);
-			    endDateTime = endDateTime.Add(ticksToSubtract);
+			    startDateTime = startDateTime.Add(oneDay);
+			    endDateTime = endDateTime.Add(oneDay);
 	      }
 			
 		  while(DateTime.Compare(periodChecker, endTime) < 0)
@@ -2235,8 +2235,8 @@ namespace BelneLia.AURegimePricing
 		          {
 		            subPeriodsArray.Add(oPeriodPrice);
 		          }
-		          startDateTime = startDateTime.Add(ticksToSubtract);
-		          endDateTime = endDateTime.Add(ticksToSubtract);
+		          startDateTime = startDateTime.Add(oneDay);
+		          endDateTime = endDateTime.Add(oneDay);
 		          periodChecker = startDateTime;
 		        }
 		      }
@@ -2247,8 +2247,8 @@ namespace BelneLia.AURegimePricing
 		    }
 		    else
 		    {
-		      startDateTime = startDateTime.Add(ticksToSubtract);
-		      endDateTime = endDateTime.Add(ticksToSubtract);
+		      startDateTime = startDateTime.Add(oneDay);
+		      endDateTime = endDateTime.Add(oneDay);
 		      periodChecker = startDateTime;
 		    }
 		  }
@@ -2492,10 +2492,10 @@ namespace BelneLia.AURegimePricing
       string sRegistryKeyProductVersion = ATUTILTYKEY + "38.0" + ATDBKEY;
       RegistryKey oRegistryKey;
 
-      oRegistryKey = Registry.CurrentUser.OpenSubKey(@sRegistryKeyProductVersion);
+      oRegistryKey = Registry.CurrentUser.OpenSubKey(sRegistryKeyProductVersion);
       if (oRegistryKey == null)
       {
-        oRegistryKey = Registry.LocalMachine.OpenSubKey(@sRegistryKeyProductVersion);
+        oRegistryKey = Registry.LocalMachine.OpenSubKey(sRegistryKeyProductVersion);
         if (oRegistryKey != null)
         {
           sDataSource = (string)oRegistryKey.GetValue(DataValue);
@@ -2509,7 +2509,7 @@ namespace BelneLia.AURegimePricing
         if (sDataSource == null || sDataSource.Length == 0 || sProvider == null || sProvider.Length == 0)
         {
           oRegistryKey.Close();
-          oRegistryKey = Registry.LocalMachine.OpenSubKey(@sRegistryKeyProductVersion);
+          oRegistryKey = Registry.LocalMachine.OpenSubKey(sRegistryKeyProductVersion);
           if (oRegistryKey != null)
           {
             sDataSource = (string)oRegistryKey.GetValue(DataValue);
