@@ -117,7 +117,7 @@ namespace BelneLia.AURegimePricing
 	  {
       if (m_dbCon == null)
       {
-        m_dbCon = new SqlConnection(ConnectionString("38.0", "TariffProvider", "TariffData"));
+        m_dbCon = new SqlConnection(ConnectionString(ProductAttributes.sProductVersion, "TariffProvider", "TariffData"));
       }
 
 	    try
@@ -162,11 +162,11 @@ namespace BelneLia.AURegimePricing
 		{
 			if (sConnectionString == null)
 			{
-				sConnectionString = this.ConnectionString("38.0");
+				sConnectionString = this.ConnectionString(ProductAttributes.sProductVersion);
 			}
 			else if (sConnectionString.Length == 0)
 			{
-				sConnectionString = this.ConnectionString("38.0");
+				sConnectionString = this.ConnectionString(ProductAttributes.sProductVersion);
 			}
 			m_dbCon = new SqlConnection();
 			m_dbCon.ConnectionString = sConnectionString;
@@ -242,7 +242,7 @@ namespace BelneLia.AURegimePricing
 				RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1).Replace("'", "''") + "'");
 				if (RegimeRows.Length != 0)
 				{
-					oRegimeRow = (TariffData.tblRegimesRow)RegimeRows.GetValue(0);
+					oRegimeRow = RegimeRows[0];
 				}
 				else
 				{
@@ -284,9 +284,9 @@ namespace BelneLia.AURegimePricing
 			{
 				//Get the regime row that corresponds with this association
 				TariffData.tblRegimesRow[] RegimeRows = (TariffData.tblRegimesRow[])m_TariffData.tblRegimes.Select("RegimeID = '" + TierRow.ID.Substring(TierRow.ID.IndexOf(".") + 1).Replace("'", "''") + "'");
-				// Each tier-price row must have a matching regime row. GetValue(0) on an empty
-				// result throws.
-				TariffData.tblRegimesRow oRegimeRow = (TariffData.tblRegimesRow)RegimeRows.GetValue(0);
+				// Each tier-price row must have a matching regime row. Taking the first row of an
+				// empty result throws.
+				TariffData.tblRegimesRow oRegimeRow = RegimeRows[0];
 
 				//Determine if the regime row fits the time span we have entered
 				testParentRegime(oRegimeRow, startTime, endTime, TierRow.Price);
@@ -572,12 +572,12 @@ namespace BelneLia.AURegimePricing
 			int i = 0;
 			foreach(PeriodPrice oPeriod in sortedPeriodsList.Values)
 			{
-				startTimes.SetValue(oPeriod.startDateTime, i);
-				endTimes.SetValue(oPeriod.endDateTime, i);
+				startTimes[i] = oPeriod.startDateTime;
+				endTimes[i] = oPeriod.endDateTime;
         TimeSpan ts = oPeriod.endDateTime.Subtract(oPeriod.startDateTime);
 				// Stored prices are totals, so dividing by the period's hours returns the hourly
 				// rate shown for each period.
-				prices.SetValue(oPeriod.price/ts.TotalHours, i);
+				prices[i] = oPeriod.price/ts.TotalHours;
 				i++;
 			}
 			return true;
@@ -614,7 +614,7 @@ namespace BelneLia.AURegimePricing
         throw new Exception( "No peak reset information defined for contract " + sContractID );
 			}
 
-      TariffData.tblPeakResetRow oPeakRow = (TariffData.tblPeakResetRow)PeakRows.GetValue(0);
+      TariffData.tblPeakResetRow oPeakRow = PeakRows[0];
       // This is today's date with the configured reset time of day, the base for the daily and
       // weekly patterns.
       DateTime newDateTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, oPeakRow.ResetDate.Hour, oPeakRow.ResetDate.Minute, oPeakRow.ResetDate.Second);
@@ -834,7 +834,7 @@ namespace BelneLia.AURegimePricing
 
 	  private string ConnectionString(string sProductVersion)
 	  {
-      string sRegistryKeyProductVersion = @"Software\Belnelia\Aspen Utilities\38.0\Databases";
+      string sRegistryKeyProductVersion = ATUTILTYKEY + ProductAttributes.sProductVersion + ATDBKEY;
       RegistryKey oRegistryKey;
 
 	    oRegistryKey  = Registry.CurrentUser.OpenSubKey(sRegistryKeyProductVersion);
@@ -1002,8 +1002,7 @@ namespace BelneLia.AURegimePricing
 		/// </summary>
 		private bool TimeFitsRecurrenceDaily(TariffData.tblRegimesRow oRegimeRow, DateTime dt)
 		{
-			int iDaily = oRegimeRow.NumericDay;
-			switch(iDaily) //Every (n) __, (n) = iDaily
+			switch(oRegimeRow.NumericDay) //Every (n) __, (n) = NumericDay
 			{
 				//Every Day
 				case 0:
@@ -1306,8 +1305,7 @@ namespace BelneLia.AURegimePricing
 				lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month)).Add(dt.TimeOfDay);
 			}
 		
-			int iRecurTerm = oRegimeRow.NumericDay;
-			switch(iRecurTerm) //Day of (month, year)
+			switch(oRegimeRow.NumericDay) //Day of (month, year)
 			{
 				//On a Specific Date
 				case 0:
@@ -1533,8 +1531,7 @@ namespace BelneLia.AURegimePricing
         lastOfThisMonth = new DateTime(dt.Year, dt.Month, DateTime.DaysInMonth(dt.Year, dt.Month)).Add(dt.TimeOfDay);
       }
 
-      int iRecurTerm = oPeakRow.NumericDay;
-      switch (iRecurTerm) //Day of (month, year)
+      switch (oPeakRow.NumericDay) //Day of (month, year)
       {
         //On a Specific Date
         case 0:
@@ -1749,8 +1746,7 @@ namespace BelneLia.AURegimePricing
         lastOfThisMonth = new DateTime(dt.Year - 1, dt.Month, DateTime.DaysInMonth(dt.Year - 1, dt.Month)).Add(dt.TimeOfDay);
       }
 
-      int iRecurTerm = oPeakRow.NumericDay;
-      switch (iRecurTerm) //Day of (month, year)
+      switch (oPeakRow.NumericDay) //Day of (month, year)
       {
         //On a Specific Date
         case 0:
@@ -1950,8 +1946,7 @@ namespace BelneLia.AURegimePricing
 		/// </summary>
 		private bool TimeFitsRecurrenceDaily(TariffData.tblRegimesRow oRegimeRow, DateTime startTime, DateTime endTime, double price)
 		{
-			int iDaily = oRegimeRow.NumericDay;
-			switch(iDaily) //Every (n) __, (n) = iDaily
+			switch(oRegimeRow.NumericDay) //Every (n) __, (n) = NumericDay
 			{
 				//Every Day
 			  case 0:
@@ -2487,9 +2482,9 @@ namespace BelneLia.AURegimePricing
       string sDataSource = "";
       string sProvider = "";
 
-      // The version segment is fixed at "38.0" here, so sProductVersion does not affect which key
-      // is read.
-      string sRegistryKeyProductVersion = ATUTILTYKEY + "38.0" + ATDBKEY;
+      // The version segment is always ProductAttributes.sProductVersion, so the sProductVersion
+      // passed in does not affect which key is read.
+      string sRegistryKeyProductVersion = ATUTILTYKEY + ProductAttributes.sProductVersion + ATDBKEY;
       RegistryKey oRegistryKey;
 
       oRegistryKey = Registry.CurrentUser.OpenSubKey(sRegistryKeyProductVersion);
