@@ -259,7 +259,7 @@ namespace BelneLia.AURegimePricing
             {
                 // oRGFuncs is created and connected only once. Later calls reuse td and only
                 // rebuild the tree.
-                oRGFuncs = new RegimeFunctions("38.0");
+                oRGFuncs = new RegimeFunctions(ProductAttributes.sProductVersion);
 
                 // If the host set Tariff_Data first, its data is handed to Connect instead of
                 // being opened again.
@@ -293,7 +293,7 @@ namespace BelneLia.AURegimePricing
 				int iNumber=0;
 				foreach (tblTierPriceRegimeRow ttprCurrentRow in ttprRows)
 				{
-					tnTierNode.SetValue(new TreeNode(ttprCurrentRow.TierID, TVIMG_TIER_NRM, TVIMG_TIER_SEL), iNumber);
+					tnTierNode[iNumber] = new TreeNode(ttprCurrentRow.TierID, TVIMG_TIER_NRM, TVIMG_TIER_SEL);
 					iNumber++;
 				}  
 
@@ -374,7 +374,7 @@ namespace BelneLia.AURegimePricing
                 tblTierPricesRow trAssocRegime = null;
                 if ((null != trrAssocRows) && (trrAssocRows.Length > 0))
                 {
-                    trAssocRegime = (tblTierPricesRow)trrAssocRows.GetValue(0);
+                    trAssocRegime = trrAssocRows[0];
                 }
 
                 // Both callers pass true, and then every slot gets the RegimeID. BLANK_REGIME_ID
@@ -382,13 +382,13 @@ namespace BelneLia.AURegimePricing
                 if ((trAssocRegime == null) || bIncludeAllRegimes)
                 {
                     // no, so its available for association with the tier
-                    sRegimes.SetValue(trCurrentRow.RegimeID, iNumberInTaf);
+                    sRegimes[iNumberInTaf] = trCurrentRow.RegimeID;
                 }
                 else
                 {
                     // ok, need to flag up our special value, so the UI will
                     // show up it's greyed out
-                    sRegimes.SetValue(BLANK_REGIME_ID, iNumberInTaf);
+                    sRegimes[iNumberInTaf] = BLANK_REGIME_ID;
                 }
                 iNumberInTaf++;
             }
@@ -404,10 +404,9 @@ namespace BelneLia.AURegimePricing
 		{
 			// find the regime from the regime pricing table
 			string sName = treeViewRegimes.SelectedNode.Text;
-			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("RegimeID='" + sName.Replace("'", "''") + "'"));
 			tblRegimesRow[] rowRegime = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sName.Replace("'", "''") + "'"));
-			// GetValue(0) throws if no regime row matches the selected node's text.
-			tblRegimesRow rego = (tblRegimesRow)rowRegime.GetValue(0);
+			// Taking the first row throws if no regime row matches the selected node's text.
+			tblRegimesRow rego = rowRegime[0];
 
 			FormTestNewRegimeDef frmEdit = new FormTestNewRegimeDef();
 			
@@ -431,10 +430,10 @@ namespace BelneLia.AURegimePricing
 					foreach (tblTierPriceRegimeRow tRow in trrRows)
 					{			
 						// The tier price row is looked up by the old link ID, so this lookup must
-						// run before tRow.ID is rebuilt on the next lines. GetValue(0) throws if
-						// no tier price row carries that ID.
+						// run before tRow.ID is rebuilt on the next lines. Taking the first row
+						// throws if no tier price row carries that ID.
 						tblTierPricesRow[] ttprrs = (tblTierPricesRow[])(td.tblTierPrices).Select("ID = '" + tRow.ID.Replace("'", "''") + "'");
-						tblTierPricesRow ttprr = (tblTierPricesRow)ttprrs.GetValue(0);
+						tblTierPricesRow ttprr = ttprrs[0];
 						// Every link key has the form TierID + "." + RegimeID. For example, tier
 						// "T1" in regime "R2" gives "T1.R2". Add, Disassociate and Delete all find
 						// rows by this form, so the three IDs set here must stay equal.
@@ -483,7 +482,7 @@ namespace BelneLia.AURegimePricing
 					+ "." + sRegimeID.Replace("'", "''") + "'"));
 				if (trrAssocRows.Length != 0)
 				{
-					trAssocRegime = (tblTierPriceRegimeRow)trrAssocRows.GetValue(0);
+					trAssocRegime = trrAssocRows[0];
 
 				}
 				else
@@ -494,13 +493,13 @@ namespace BelneLia.AURegimePricing
 				if (trAssocRegime == null)
 				{
                     // no, so its available for association with the tier
-					sRegimes.SetValue(trCurrentRow.TierID, iNumberInTaf);
+					sRegimes[iNumberInTaf] = trCurrentRow.TierID;
 				}
 				else
 				{
 					// ok, need to flag up our special value, so the UI will
 					// show up it's greyed out
-					sRegimes.SetValue(BLANK_REGIME_ID, iNumberInTaf);
+					sRegimes[iNumberInTaf] = BLANK_REGIME_ID;
 				}
 				iNumberInTaf++;
 			}
@@ -512,16 +511,12 @@ namespace BelneLia.AURegimePricing
 			if (sraDialog.SelectedRegime != null)
 			{
 				// need to add a new TierPrice row for this combination of regime
-				tblTierPricesRow ttpNew = td.tblTierPrices.AddtblTierPricesRow(
+				td.tblTierPrices.AddtblTierPricesRow(
 					sraDialog.SelectedRegime + "." + sRegimeID, 
 					sraDialog.SelectedRegime, 
 					td.tblTierPriceRegime.Rows.Count+1, 0.0, 
 					sRegimeID + " for tier - " +
 					sraDialog.SelectedRegime);
-
-                tblTierPriceRegimeRow[] tTprrSel = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime).Select("RegimeID='" +
-                    sRegimeID.Replace("'", "''") + "'");
-                tblRegimesRow[] rowSel = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sRegimeID.Replace("'", "''") + "'"));
 
                 // The link row's ID and TierPriceID both equal the ID of the tier price row added
                 // above, in the form "tier.regime".
@@ -548,17 +543,17 @@ namespace BelneLia.AURegimePricing
 		{
 			// check that the new regime's ID is unique
 			string sGenName = "New Regime";
-            int iNumberInTaf = 2;
+            int iSuffix = 2;
             // go find out if there are any rows already in the
 			// tariff data table
 			tblRegimesRow[] trr = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sGenName + "'"));
 			while (trr.Length != 0)
 			{
-				iNumberInTaf++;
+				iSuffix++;
 				// The suffix is appended to the name built so far, not to the base name. The
 				// counter starts at 2 and is raised before use, so successive clashes give "New
 				// Regime (3)", then "New Regime (3) (4)".
-				sGenName += " (" + iNumberInTaf.ToString() + ")";
+				sGenName += " (" + iSuffix.ToString() + ")";
 				trr = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + sGenName + "'"));
 			}
 
@@ -578,7 +573,6 @@ namespace BelneLia.AURegimePricing
 			{
 				// get the modified row back from the dialog
 				rr = frmCreateDlg.DisplayRegime;
-				sGenName = rr.RegimeID;
 				// The tree is rebuilt so the new regime appears under the name the dialog left on
 				// the row.
 				InitialiseDisplay();
@@ -601,11 +595,11 @@ namespace BelneLia.AURegimePricing
 		{
 			tblTierPriceRegimeRow[] trr = (tblTierPriceRegimeRow[])(td.tblTierPriceRegime.Select("ID = '" 
 				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text.Replace("'", "''") + "'"));
-			tblTierPriceRegimeRow rowToDelete = (tblTierPriceRegimeRow)trr.GetValue(0);
+			tblTierPriceRegimeRow rowToDelete = trr[0];
 			rowToDelete.Delete();
 			tblTierPricesRow[] ttrr = (tblTierPricesRow[])(td.tblTierPrices.Select("ID = '" 
 				+ treeViewRegimes.SelectedNode.Text + "." + treeViewRegimes.SelectedNode.Parent.Text.Replace("'", "''") + "'"));
-			tblTierPricesRow rowToDelete2 = (tblTierPricesRow)ttrr.GetValue(0);
+			tblTierPricesRow rowToDelete2 = ttrr[0];
 			rowToDelete2.Delete();
 			// The message reads SelectedNode and its Parent, so it must run before
 			// InitialiseDisplay clears the tree.
@@ -648,8 +642,8 @@ namespace BelneLia.AURegimePricing
 				tpRow.Delete();
 
 			tblRegimesRow[] trrRows = (tblRegimesRow[])(td.tblRegimes.Select("RegimeID = '" + treeViewRegimes.SelectedNode.Text.Replace("'", "''") + "'"));
-			// GetValue(0) throws if no regime row has the selected node's text.
-			tblRegimesRow trrRego = (tblRegimesRow)trrRows.GetValue(0);
+			// Taking the first row throws if no regime row has the selected node's text.
+			tblRegimesRow trrRego = trrRows[0];
 			trrRego.Delete();
 
 			// The message reads SelectedNode.Text, so it must be sent before InitialiseDisplay
@@ -742,9 +736,9 @@ namespace BelneLia.AURegimePricing
 
 			// Create the 'MiscStatus' 
 			// key as required by controls
-			RegistryKey inproc = k.CreateSubKey("MiscStatus");
-			inproc.SetValue("", "131457");
-			inproc.Close();
+			RegistryKey misc = k.CreateSubKey("MiscStatus");
+			misc.SetValue("", "131457");
+			misc.Close();
 
 			// Next open up InprocServer32
 			RegistryKey serverKey = k.OpenSubKey("InprocServer32",true);

@@ -51,7 +51,7 @@ namespace BelneLia.AURegimePricing
 		private System.Windows.Forms.MenuItem menuItemRemove;
 		private System.Windows.Forms.MenuItem menuItemDelete;
 		private System.Windows.Forms.ContextMenu rmbMenu;
-		private char decimalSeperator;
+		private char decimalSeparator;
 
 		/// <summary>
 		/// The cell the overlay box is editing. Leave and KeyPress use this rather than
@@ -71,7 +71,7 @@ namespace BelneLia.AURegimePricing
 			m_bDataSentIn = false;
 			// Convert.ToChar on a string throws unless the string has exactly one character, so a
 			// culture with a multi-character separator fails here.
-			decimalSeperator = Convert.ToChar(System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+			decimalSeparator = Convert.ToChar(System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 		}
 
 		/// <summary> 
@@ -297,7 +297,7 @@ namespace BelneLia.AURegimePricing
 		{
 			// The connection string is read from the registry even when Tariff_Data was set, so
 			// the registry values must exist either way.
-			m_oTariffConnection = new System.Data.SqlClient.SqlConnection(ConnectionString("38.0", "TariffProvider", "TariffData"));
+			m_oTariffConnection = new System.Data.SqlClient.SqlConnection(ConnectionString(ProductAttributes.sProductVersion, "TariffProvider", "TariffData"));
 			oRGFuncs = new RegimeFunctions();
 
 			// Tariff_Data has to be set before this call, since the flag it sets decides which
@@ -438,7 +438,7 @@ namespace BelneLia.AURegimePricing
 				// index can then differ from that row's Precedence - 1.
 				if (oRegimes.Length != 0)
 				{
-					BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)oRegimes.GetValue(0);
+					BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime = oRegimes[0];
 				
 					DataRow dr = m_dataTable.NewRow();
 					dr[0] = sRegimeID;
@@ -462,7 +462,7 @@ namespace BelneLia.AURegimePricing
 		{
 			string DataPath = "";
 			string ProviderInfo = "";
-			string sKey = ATUTILTYKEY + "38.0" + ATDBKEY;
+			string sKey = ATUTILTYKEY + ProductAttributes.sProductVersion + ATDBKEY;
 
 			// HKEY_CURRENT_USER is tried first, and HKEY_LOCAL_MACHINE is used when that key is
 			// absent or either value is empty. If both values are still empty at the end, an
@@ -518,23 +518,23 @@ namespace BelneLia.AURegimePricing
 			int nRow = 0;
 			foreach (BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime in oRegimes)
 			{
-				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
+				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] oTPRows = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
 					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + oRegime.RegimeID.Replace("'", "''") + "'"));
-				if (othis.Length != 0)
+				if (oTPRows.Length != 0)
 				{
-					BelneLia.ATUDataManager.TariffData.tblTierPricesRow otThis = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)othis.GetValue(0);
-					if (otThis == null || bIncludeAllRegimes)
+					BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow = oTPRows[0];
+					if (oTPRow == null || bIncludeAllRegimes)
 					{
-						sRegimes.SetValue(oRegime.RegimeID, nRow);
+						sRegimes[nRow] = oRegime.RegimeID;
 					}
 					else
 					{
-						sRegimes.SetValue(BLANK_REGIME_ID, nRow);
+						sRegimes[nRow] = BLANK_REGIME_ID;
 					}
 				}
 				else
 				{
-					sRegimes.SetValue(oRegime.RegimeID, nRow);
+					sRegimes[nRow] = oRegime.RegimeID;
 				}
 				nRow++;
 			}
@@ -551,10 +551,10 @@ namespace BelneLia.AURegimePricing
 
 			for (int x=0; x<this.m_dataTable.Rows.Count; x++) 
 			{
-				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] othis
+				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] oTPRows
 					= (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "." + this.dataGridTierPrices[x,0].ToString().Replace("'", "''") 
 					+ "'"));
-				oTPRow = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)othis.GetValue(0);
+				oTPRow = oTPRows[0];
 				oTPRow.Precedence = x+1;
 			}
 		}
@@ -570,13 +570,13 @@ namespace BelneLia.AURegimePricing
 			int nSteps = 0;
 			for (sParentRegimeID = oRegime.ParentRegime; sParentRegimeID != "none"; sParentRegimeID = oRegime.ParentRegime)
 			{
-				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
+				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] oParents = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
 					(this.td.tblRegimes.Select("RegimeID = '" + sParentRegimeID.Replace("'", "''") + "'"));
-				if (othis.Length == 0)
+				if (oParents.Length == 0)
 				{
 					return true;
 				}
-				oRegime = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)othis.GetValue(0);
+				oRegime = oParents[0];
 				if (oRegime.RegimeID == sThisRegimeID || ++nSteps > this.td.tblRegimes.Rows.Count)
 				{
 					return false;
@@ -594,12 +594,12 @@ namespace BelneLia.AURegimePricing
 		{
 			int n = (int) c;
 
-			if ((n < 48 || n > 57) && n != 8 && n != decimalSeperator)
+			if ((n < 48 || n > 57) && n != 8 && n != decimalSeparator)
 			{
 				return false;
 			}
 
-			if (n == decimalSeperator && t.Text.IndexOf(decimalSeperator.ToString()) != -1)
+			if (n == decimalSeparator && t.Text.IndexOf(decimalSeparator.ToString()) != -1)
 			{
 				return false;
 			} 
@@ -720,14 +720,11 @@ namespace BelneLia.AURegimePricing
 				string sTierRegimeID = this.m_sTierID + "." + (string)this.dataGridTierPrices[nRowNumber,0];
 				try
 				{
-					DataRow[] drResult = (DataRow[])
-						(this.td.tblTierPrices.Select("ID = '" + sTierRegimeID.Replace("'", "''") + "'"));
-					DataRow drRegime = (DataRow)drResult.GetValue(0);
-					return drRegime;
+					DataRow[] drResult = this.td.tblTierPrices.Select("ID = '" + sTierRegimeID.Replace("'", "''") + "'");
+					return drResult[0];
 				} 
-				catch (System.Exception dbErr)
+				catch (System.Exception)
 				{
-					string s = dbErr.Message;
 					return null;
 				}
 			}
@@ -850,7 +847,7 @@ namespace BelneLia.AURegimePricing
 				this.textBoxGridEdit.Visible = false;
 				BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rows = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
 					(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[EditCell.RowNumber, 0].ToString().Replace("'", "''") + "'"));
-				BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)rows.GetValue(0);
+				BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow = rows[0];
 
 				switch(EditCell.ColumnNumber)
 				{
@@ -878,9 +875,9 @@ namespace BelneLia.AURegimePricing
 
 		private void textBoxGridEdit_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
 		{
-			// Tab (9) moves from Price to the first column of the next row and from other columns
+			// Tab moves from Price to the first column of the next row and from other columns
 			// to the next column. On the last row it commits instead.
-			if (Convert.ToInt32(e.KeyChar) == 9)
+			if (e.KeyChar == (char)Keys.Tab)
 			{
 				if(EditCell.ColumnNumber == 4)
 					if(this.dataGridTierPrices.CurrentRowIndex != this.dataGridTierPrices.VisibleRowCount -1 )
@@ -897,7 +894,7 @@ namespace BelneLia.AURegimePricing
 					dataGridTierPrices.CurrentCell = new DataGridCell(EditCell.RowNumber, EditCell.ColumnNumber+ 1);
 				e.Handled = true;
 			}
-			else if(Convert.ToInt32(e.KeyChar) == 13)
+			else if(e.KeyChar == (char)Keys.Enter)
 			{
 				if(this.dataGridTierPrices.CurrentRowIndex != this.dataGridTierPrices.VisibleRowCount -1 )
 					dataGridTierPrices.CurrentCell = new DataGridCell(EditCell.RowNumber + 1, EditCell.ColumnNumber);
@@ -923,10 +920,9 @@ namespace BelneLia.AURegimePricing
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] oTPRRows =
 				(BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
 				(this.td.tblTierPriceRegime.Select("RegimeID='" + sRegimeID.Replace("'", "''") + "'"));
-			BelneLia.ATUDataManager.TariffData.tblRegimesRow[] othis = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
+			BelneLia.ATUDataManager.TariffData.tblRegimesRow[] oRegimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
 				(this.td.tblRegimes.Select("RegimeID = '" + sRegimeID.Replace("'", "''") + "'"));
-			BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime = 
-				(BelneLia.ATUDataManager.TariffData.tblRegimesRow)othis.GetValue(0);
+			BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegime = oRegimes[0];
 			FormTestNewRegimeDef f = new FormTestNewRegimeDef();
 			f.DisplayRegime = oRegime;
 			f.regimes = this.getArrayAvailableRegimes(true);
@@ -969,8 +965,7 @@ namespace BelneLia.AURegimePricing
 						oTPRRow.RegimeID = oRegime.RegimeID;
 						BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] tptNew = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
 							(this.td.tblTierPrices.Select("ID = '" + oTPRRow.ID.Replace("'", "''") + "'"));
-						BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPNew = 
-							(BelneLia.ATUDataManager.TariffData.tblTierPricesRow)tptNew.GetValue(0);
+						BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPNew = tptNew[0];
 						// The tier part up to and including the first dot is kept and only the
 						// regime part is replaced, so "T1.Old" becomes "T1.New". This is done for
 						// every tier linked to the regime, and both the price row and the link row
@@ -995,12 +990,8 @@ namespace BelneLia.AURegimePricing
 			f.ShowDialog(this);
 			if(f.SelectedRegime != null)
 			{
-				System.Data.DataRow newRow = this.td.tblTierPrices.AddtblTierPricesRow(
+				this.td.tblTierPrices.AddtblTierPricesRow(
 					this.m_sTierID + "." + f.SelectedRegime, this.m_sTierID, this.m_dataTable.Rows.Count + 1, 0, f.SelectedRegime + " for tier - " + m_sTierID);
-
-				BelneLia.ATUDataManager.TariffData.tblRegimesRow[] regimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
-					(this.td.tblRegimes.Select("RegimeID = '" + f.SelectedRegime.Replace("'", "''") + "'"));
-				BelneLia.ATUDataManager.TariffData.tblRegimesRow oRegimes = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)regimes.GetValue(0);
 
 				// Both the price row and the link row are needed. displayGUI reads tblTierPrices,
 				// while removing rows and moving precedence down read tblTierPriceRegime.
@@ -1046,7 +1037,7 @@ namespace BelneLia.AURegimePricing
 			{
 				oRegime = f.DisplayRegime;
 				sNewName = oRegime.RegimeID;
-				System.Data.DataRow newRow = this.td.tblTierPrices.AddtblTierPricesRow(
+				this.td.tblTierPrices.AddtblTierPricesRow(
 					this.m_sTierID + "." + sNewName, this.m_sTierID, this.m_dataTable.Rows.Count + 1, 0, sNewName + " for tierID - " + m_sTierID);
 				this.td.tblTierPriceRegime.AddtblTierPriceRegimeRow(this.m_sTierID + "." + sNewName, this.m_sTierID, sNewName, this.m_sTierID + "." + oRegime.RegimeID);
 
@@ -1069,11 +1060,11 @@ namespace BelneLia.AURegimePricing
 			if (this.dataGridTierPrices.VisibleRowCount == 0) return;
 			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[] rows = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow[])
 				(this.td.tblTierPriceRegime.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
-			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow oTPR = (BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow)rows.GetValue(0);
+			BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow oTPR = rows[0];
 			oTPR.Delete();
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rows2 = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
 				(this.td.tblTierPrices.Select("ID = '" + m_sTierID + "."  + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
-			BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTP = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow)rows2.GetValue(0);
+			BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTP = rows2[0];
 			oTP.Delete();
 			if (eventSrc != null) 
 			{
@@ -1105,19 +1096,19 @@ namespace BelneLia.AURegimePricing
 				(this.td.tblTierPriceRegime.Select("RegimeID='" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
 			// Link rows are deleted for all tiers before the price rows and the regime row. The
 			// prompt above appears only when more than one tier is linked.
-			foreach(BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow foo in rowsTPR)
+			foreach(BelneLia.ATUDataManager.TariffData.tblTierPriceRegimeRow oTPRRow in rowsTPR)
 			{
-				foo.Delete();
+				oTPRRow.Delete();
 			}
 			BelneLia.ATUDataManager.TariffData.tblTierPricesRow[] rowsTP = (BelneLia.ATUDataManager.TariffData.tblTierPricesRow[])
 				(this.td.tblTierPrices.Select("ID = TierID + '." + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
-			foreach(BelneLia.ATUDataManager.TariffData.tblTierPricesRow foo2 in rowsTP)
+			foreach(BelneLia.ATUDataManager.TariffData.tblTierPricesRow oTPRow in rowsTP)
 			{
-				foo2.Delete();
+				oTPRow.Delete();
 			}
 			BelneLia.ATUDataManager.TariffData.tblRegimesRow[] rRows = (BelneLia.ATUDataManager.TariffData.tblRegimesRow[])
 				(this.td.tblRegimes.Select("RegimeID = '" + this.dataGridTierPrices[this.dataGridTierPrices.CurrentRowIndex,0].ToString().Replace("'", "''") + "'"));
-			BelneLia.ATUDataManager.TariffData.tblRegimesRow oR = (BelneLia.ATUDataManager.TariffData.tblRegimesRow)rRows.GetValue(0);
+			BelneLia.ATUDataManager.TariffData.tblRegimesRow oR = rRows[0];
 			oR.Delete();
 
 			if (eventSrc != null) 
@@ -1158,42 +1149,42 @@ namespace BelneLia.AURegimePricing
 		[ComRegisterFunction()]
 		public static void RegisterClass(string key)
 		{
-			StringBuilder z= new StringBuilder( key );
-			z.Replace(@"HKEY_CLASSES_ROOT\","");
-			RegistryKey k = Registry.ClassesRoot.OpenSubKey (z.ToString(),true);
-			RegistryKey k1 = k.CreateSubKey("Control");
-			k1.Close();
-			RegistryKey key2=k.CreateSubKey( "MiscStatus" );
-			key2.SetValue("","131457");
-			key2.Close();
-			RegistryKey key3 = k.OpenSubKey("InprocServer32", true);
-			key3.SetValue("CodeBase",System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-			key3.Close();
-			RegistryKey key4=k.CreateSubKey( "Version" );
-			System.Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-			string temp = string.Format("{0}.{1}", ver.Major, ver.Minor);
-			if(temp == "0.0")
-				temp = "27.0.0.1";
-			key4.SetValue("", temp);
-			key4.Close();
-			RegistryKey key5=k.CreateSubKey( "TypeLib" );
-			key5.SetValue("","{A2924479-7CCF-4448-AFE2-478FDB8B971E}");
-			key5.Close();
+			StringBuilder sb= new StringBuilder( key );
+			sb.Replace(@"HKEY_CLASSES_ROOT\","");
+			RegistryKey k = Registry.ClassesRoot.OpenSubKey (sb.ToString(),true);
+			RegistryKey ctrl = k.CreateSubKey("Control");
+			ctrl.Close();
+			RegistryKey misc=k.CreateSubKey( "MiscStatus" );
+			misc.SetValue("","131457");
+			misc.Close();
+			RegistryKey serverKey = k.OpenSubKey("InprocServer32", true);
+			serverKey.SetValue("CodeBase",System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+			serverKey.Close();
+			RegistryKey ver=k.CreateSubKey( "Version" );
+			System.Version vCurrent = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+			string sVersion = string.Format("{0}.{1}", vCurrent.Major, vCurrent.Minor);
+			if(sVersion == "0.0")
+				sVersion = "27.0.0.1";
+			ver.SetValue("", sVersion);
+			ver.Close();
+			RegistryKey typeKey=k.CreateSubKey( "TypeLib" );
+			typeKey.SetValue("","{A2924479-7CCF-4448-AFE2-478FDB8B971E}");
+			typeKey.Close();
 			k.Close();
 		}
 
 		[ComUnregisterFunction()]
 		public static void UnregisterClass(string key)
 		{
-			StringBuilder z= new StringBuilder( key );
-			z.Replace(@"HKEY_CLASSES_ROOT\","");
-			RegistryKey k = Registry.ClassesRoot.OpenSubKey (z.ToString(),true);
+			StringBuilder sb= new StringBuilder( key );
+			sb.Replace(@"HKEY_CLASSES_ROOT\","");
+			RegistryKey k = Registry.ClassesRoot.OpenSubKey (sb.ToString(),true);
 			//Remover de la base de registros
 			k.DeleteSubKey( "Control", false );
 			k.DeleteSubKey( "MiscStatus", false );
-			RegistryKey key3 = k.OpenSubKey("InprocServer32", true);
-			key3.DeleteValue( "CodeBase", false );
-			key3.Close();
+			RegistryKey serverKey = k.OpenSubKey("InprocServer32", true);
+			serverKey.DeleteValue( "CodeBase", false );
+			serverKey.Close();
 			k.DeleteSubKey( "TypeLib", false );
 			k.DeleteSubKey( "Version", false );
 			k.Close();
